@@ -16,7 +16,7 @@ public record SaveHeatEntryRequest(
     decimal Qty, string? MaterialGrade, int? SupplierId, int? SourceHeatEntryId,
     string? Remarks, DateOnly? EntryDate);
 
-public record SaveHeatEntryResult(HeatEntryDto Entry, bool Merged, string? Message);
+public record SaveHeatEntryResult(HeatEntryDto Entry, bool Merged = false, string? Message = null);
 
 /// <summary>
 /// ProcessDate and Remarks are nullable, so a status change can be sent with only the new status.

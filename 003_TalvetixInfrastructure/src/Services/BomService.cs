@@ -148,6 +148,6 @@ public class BomService(AppDbContext db)
     private static BomDto ToDto(Bom b, int usage) => new(
         b.Id, b.Code, b.Name, b.ValveType, b.Description, b.IsDefault, b.IsActive, usage,
         b.Items.OrderBy(i => i.SortOrder).Select(i => new BomItemDto(
-            i.Id, i.PartId, i.Part?.Name ?? "", i.Part?.Code ?? "", i.Part?.Category ?? PartCategory.Body,
+            i.Id, i.PartId, i.Part?.Name ?? "", i.Part?.Code ?? "", i.Part?.Category ?? PartCategory.RawMaterial,
             i.QtyPerValve, i.RequiredForHydro, i.SortOrder)).ToList());
 }

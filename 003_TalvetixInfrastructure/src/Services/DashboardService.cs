@@ -25,12 +25,12 @@ public class DashboardService(AppDbContext db, SalesOrderService salesOrders, Of
         var monthStart = new DateOnly(today.Year, today.Month, 1);
 
         // ---- scalars ----
-        var openSoCount = await db.SalesOrders.CountAsync(s => s.Status == OrderStatus.Open, ct);
+        var openSoCount = await db.SalesOrders.CountAsync(s => s.Status == SalesOrderStatus.InProgress, ct);
         // Grouping on a constant puts all open-order lines into one group, so the count and
         // quantity sum come from one query; with no open lines there is no group, the result is
         // null, and the assembly below falls back to 0.
         var orderAgg = await db.SalesOrderLines
-            .Where(l => l.SalesOrder.Status == OrderStatus.Open)
+            .Where(l => l.SalesOrder.Status == SalesOrderStatus.InProgress)
             .GroupBy(_ => 1)
             .Select(g => new { Count = g.Count(), Qty = g.Sum(l => l.OrderQty) })
             .FirstOrDefaultAsync(ct);
@@ -43,24 +43,24 @@ public class DashboardService(AppDbContext db, SalesOrderService salesOrders, Of
             .ToDictionaryAsync(x => x.Key, x => x.C, ct);
 
         var offerByType = await db.OfferLists
-            .Where(o => o.OfferDate >= monthStart && o.Status != OfferListStatus.Cancelled)
+            .Where(o => o.OfferDate >= monthStart && o.Status != OfferStatus.Cancelled)
             .GroupBy(o => o.Type)
             .Select(g => new { g.Key, C = g.Count() })
             .ToDictionaryAsync(x => x.Key, x => x.C, ct);
 
         // Counts only lines still marked pending on quotes that have been sent.
         var pendLines = await db.OfferListLines
-            .CountAsync(l => l.Result == ResultCode.Pending && l.OfferList.Status == OfferListStatus.Sent, ct);
+            .CountAsync(l => l.Result == OfferLineResult.Pending && l.OfferList.Status == OfferStatus.Open, ct);
 
-        var valveTodo = await db.ValveFgEntries.CountAsync(v => v.Status == ValveFgStatus.NotAssembled, ct);
-        var valveDone = await db.ValveFgEntries.CountAsync(v => v.Status == ValveFgStatus.Completed, ct);
+        var valveTodo = await db.ValveFgEntries.CountAsync(v => v.Status == HeatStatus.NotStarted, ct);
+        var valveDone = await db.ValveFgEntries.CountAsync(v => v.Status == HeatStatus.Completed, ct);
 
         // ---- charts ----
         var sixStart = monthStart.AddMonths(-5);
         // Five months before monthStart plus the current month gives six buckets, so a monthStart
         // in month 7 plots months 2 through 7.
         var perMonth = await db.OfferLists
-            .Where(o => o.OfferDate >= sixStart && o.Status != OfferListStatus.Cancelled)
+            .Where(o => o.OfferDate >= sixStart && o.Status != OfferStatus.Cancelled)
             .GroupBy(o => new { o.OfferDate.Year, o.OfferDate.Month, o.Type })
             .Select(g => new { g.Key.Year, g.Key.Month, g.Key.Type, C = g.Count() })
             .ToListAsync(ct);
@@ -71,14 +71,14 @@ public class DashboardService(AppDbContext db, SalesOrderService salesOrders, Of
             .Select(i => sixStart.AddMonths(i))
             .Select(m => new ChartPoint(
                 m.ToString("MMM yy"),
-                perMonth.Where(x => x.Year == m.Year && x.Month == m.Month && x.Type == OfferType.MemberApp).Sum(x => x.C),
-                perMonth.Where(x => x.Year == m.Year && x.Month == m.Month && x.Type == OfferType.ExternalApp).Sum(x => x.C)))
+                perMonth.Where(x => x.Year == m.Year && x.Month == m.Month && x.Type == OfferType.RawMaterial).Sum(x => x.C),
+                perMonth.Where(x => x.Year == m.Year && x.Month == m.Month && x.Type == OfferType.Valve).Sum(x => x.C)))
             .ToList();
 
         // Quantities are summed per part and status, limited to heat entries whose order is still
         // open.
         var partRows = await db.HeatEntries
-            .Where(h => h.SalesOrderLine.SalesOrder.Status == OrderStatus.Open)
+            .Where(h => h.SalesOrderLine.SalesOrder.Status == SalesOrderStatus.InProgress)
             .GroupBy(h => new { h.Part.ShortName, h.Part.SortOrder, h.Status })
             .Select(g => new { g.Key.ShortName, g.Key.SortOrder, g.Key.Status, Q = g.Sum(h => h.Qty) })
             .ToListAsync(ct);
@@ -89,10 +89,10 @@ public class DashboardService(AppDbContext db, SalesOrderService salesOrders, Of
             .GroupBy(p => new { p.ShortName, p.SortOrder })
             .OrderBy(g => g.Key.SortOrder)
             .Select(g => new PartStatusPoint(g.Key.ShortName,
-                g.Where(x => x.Status == HeatStatus.Pending).Sum(x => x.Q),
-                g.Where(x => x.Status == HeatStatus.PlanReady).Sum(x => x.Q),
-                g.Where(x => x.Status == HeatStatus.InProduction).Sum(x => x.Q),
-                g.Where(x => x.Status == HeatStatus.Completed).Sum(x => x.Q)))
+                g.Where(x => x.Status == HeatStatus.NotStarted).Sum(x => x.Q),
+                g.Where(x => x.Status == HeatStatus.Offered).Sum(x => x.Q),
+                g.Where(x => x.Status == HeatStatus.Completed).Sum(x => x.Q),
+                g.Where(x => x.Status == HeatStatus.Rejected).Sum(x => x.Q)))
             .ToList();
 
         // ---- top lists ----
@@ -102,7 +102,7 @@ public class DashboardService(AppDbContext db, SalesOrderService salesOrders, Of
         // The cast to nullable lets Sum yield null for an order without lines, which then becomes
         // 0 instead of failing.
         var openSos = await db.SalesOrders.AsNoTracking()
-            .Where(s => s.Status == OrderStatus.Open)
+            .Where(s => s.Status == SalesOrderStatus.InProgress)
             .OrderByDescending(s => s.CreatedAt)
             .Take(6)
             .Select(s => new
@@ -129,13 +129,13 @@ public class DashboardService(AppDbContext db, SalesOrderService salesOrders, Of
             orderAgg?.Count ?? 0,
             orderAgg?.Qty ?? 0m,
             heatByStatus.Values.Sum(),
-            heatByStatus.GetValueOrDefault(HeatStatus.Pending),
-            heatByStatus.GetValueOrDefault(HeatStatus.PlanReady),
-            heatByStatus.GetValueOrDefault(HeatStatus.InProduction),
+            heatByStatus.GetValueOrDefault(HeatStatus.NotStarted),
+            heatByStatus.GetValueOrDefault(HeatStatus.Offered),
             heatByStatus.GetValueOrDefault(HeatStatus.Completed),
+            heatByStatus.GetValueOrDefault(HeatStatus.Rejected),
             offerByType.Values.Sum(),
-            offerByType.GetValueOrDefault(OfferType.MemberApp),
-            offerByType.GetValueOrDefault(OfferType.ExternalApp),
+            offerByType.GetValueOrDefault(OfferType.RawMaterial),
+            offerByType.GetValueOrDefault(OfferType.Valve),
             pendLines,
             valveTodo,
             valveDone,

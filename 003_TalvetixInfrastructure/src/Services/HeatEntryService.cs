@@ -93,7 +93,7 @@ public class HeatEntryService
         Id: h.Id,
         SalesOrderLineId: h.SalesOrderLineId,
         LineSlNo: h.SalesOrderLine?.SlNo ?? 0,
-        LinePoSlNo: h.SalesOrderLine?.PoSlNo,
+        PoSlNo: h.SalesOrderLine?.PoSlNo,
         LineDescription: h.SalesOrderLine?.Description ?? "",
         PartId: h.PartId, PartName: h.Part?.Name ?? "",
         HeatNo: h.HeatNo, MpiNo: h.MpiNo, RtNo: h.RtNo, HtbNo: h.HtbNo,
@@ -184,12 +184,12 @@ public class HeatEntryService
                 // EnteredQty sums only the selected part's rows on this line, for comparison with
                 // RequiredQty.
                 return new HeatSheetLine(
-                    SalesOrderLineId: l.Id, SlNo: l.SlNo, PoSlNo: l.PoSlNo,
+                    LineId: l.Id, SlNo: l.SlNo, PoSlNo: l.PoSlNo,
                     Description: l.Description, MaterialGrade: l.MaterialGrade, Size: l.Size,
                     RequiredQty: RequiredQty(l, partId),
                     EnteredQty: inStage.Sum(e => e.Qty),
                     Entries: inStage.Select(e => ToDto(e, offers.TryGetValue(e.Id, out var o) ? o : null)).ToList(),
-                    PreviousStageEntries: part.PrerequisitePartId is not { } preId
+                    SourceEntries: part.PrerequisitePartId is not { } preId
                         ? new List<HeatEntryDto>()
                         : entries.Where(e => e.SalesOrderLineId == l.Id && e.PartId == preId)
                             .Select(e => ToDto(e, offers.TryGetValue(e.Id, out var o) ? o : null)).ToList());
@@ -247,7 +247,7 @@ public class HeatEntryService
                        ?? throw AppException.NotFound("Heat entry");
             // Only pending rows can be edited. Once a row is offered or has any other status, it
             // changes only through the offer list.
-            if (existing.Status != HeatStatus.Pending)
+            if (existing.Status != HeatStatus.NotStarted)
                 throw AppException.Conflict("This heat number is already offered. Cancel or correct the offer list to change it.");
         }
 
@@ -353,7 +353,7 @@ public class HeatEntryService
         {
             // A match that is already offered can't take more quantity, so no second offer list is
             // made for that heat and MPI.
-            if (same.Status != HeatStatus.Pending)
+            if (same.Status != HeatStatus.NotStarted)
                 throw AppException.Conflict(
                     $"Heat {heatNo} / {mpi} is already offered for this line. A duplicate offer list cannot be generated for the same heat and MPI/DP number.",
                     "duplicate_heat");
@@ -413,7 +413,7 @@ public class HeatEntryService
     {
         var entry = await _db.HeatEntries.FirstOrDefaultAsync(h => h.Id == id, ct)
                     ?? throw AppException.NotFound("Heat entry");
-        if (entry.Status != HeatStatus.Pending)
+        if (entry.Status != HeatStatus.NotStarted)
             throw AppException.Conflict("Only heat numbers that are not offered yet can be deleted.");
         // Rows of a later stage point to this row through SourceHeatEntryId, so they must be
         // deleted first.

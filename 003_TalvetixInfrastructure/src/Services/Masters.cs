@@ -11,7 +11,7 @@ using System.Reflection;
 using Talvetix.Application.Abstractions;
 using Talvetix.Application.DTOs;
 using Talvetix.Domain.Entities;
-using Talvetix.Domain.Enums;
+using Talvetix.Domain;
 using Talvetix.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.SqlClient;

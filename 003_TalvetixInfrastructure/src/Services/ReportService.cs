@@ -33,7 +33,7 @@ public class ReportService
         // These active valve parts become the grid columns. Heats for any other part are loaded
         // but never placed in a cell, because the cell loop only walks this list.
         var parts = await _db.Parts.AsNoTracking()
-            .Where(p => p.IsActive && p.Category == PartCategory.Valve)
+            .Where(p => p.IsActive && p.Category == PartCategory.RawMaterial)
             .OrderBy(p => p.SortOrder)
             .Select(p => new ReportPart(p.Id, p.Name, p.ShortName, p.RequiresMpi))
             .ToListAsync(ct);
@@ -127,7 +127,7 @@ public class ReportService
         // Only lines with a HeatEntryId among the loaded heats count, and lines whose offer is
         // archived are excluded.
         var offers = await _db.OfferListLines.AsNoTracking()
-            .Where(l => l.HeatEntryId != null && ids.Contains(l.HeatEntryId.Value) && l.OfferList!.Status != OfferStatus.Archived)
+            .Where(l => l.HeatEntryId != null && ids.Contains(l.HeatEntryId.Value) && l.OfferList!.Status != OfferStatus.Cancelled)
             .Select(l => new { HeatId = l.HeatEntryId!.Value, l.OfferList!.OfferNo })
             .ToListAsync(ct);
 
@@ -177,7 +177,7 @@ public class ReportService
 
         // Unlike the status grid, inactive valve parts are included, so history on retired parts
         // still shows.
-        var parts = await _db.Parts.AsNoTracking().Where(p => p.Category == PartCategory.Valve).OrderBy(p => p.SortOrder).ToListAsync(ct);
+        var parts = await _db.Parts.AsNoTracking().Where(p => p.Category == PartCategory.RawMaterial).OrderBy(p => p.SortOrder).ToListAsync(ct);
         var heats = await _db.HeatEntries.AsNoTracking()
             .Where(h => lineIds.Contains(h.SalesOrderLineId))
             .Select(h => new { h.SalesOrderLineId, h.PartId, h.Status, h.Qty }).ToListAsync(ct);
@@ -206,10 +206,10 @@ public class ReportService
                 // Sums Qty for one status over this part's heats in the group.
                 decimal Sum(HeatStatus s) => mine.Where(e => e.Status == s).Sum(e => e.Qty);
 
-                var manf = Sum(HeatStatus.Manufactured);
+                var manf = Sum(HeatStatus.Completed);
                 var off = Sum(HeatStatus.Offered);
-                var fulfilled = Sum(HeatStatus.Fulfilled);
-                var balance = Sum(HeatStatus.Balance);
+                var fulfilled = Sum(HeatStatus.NotStarted);
+                var balance = Sum(HeatStatus.Rejected);
                 // The last value subtracts every recorded heat quantity, whatever its status, and
                 // is floored at zero. For example, plan 20 with 12 recorded gives 8, and plan 20
                 // with 25 recorded gives 0.
@@ -244,7 +244,7 @@ public class ReportService
         var ids = items.Select(v => v.Id).ToList();
         // Keyed by FG entry id, so each valve gets at most one offer.
         var offers = (await _db.OfferListLines.AsNoTracking()
-            .Where(l => l.ValveFgEntryId != null && ids.Contains(l.ValveFgEntryId.Value) && l.OfferList!.Status != OfferStatus.Archived)
+            .Where(l => l.ValveFgEntryId != null && ids.Contains(l.ValveFgEntryId.Value) && l.OfferList!.Status != OfferStatus.Cancelled)
             .Select(l => new { FgId = l.ValveFgEntryId!.Value, l.OfferList!.OfferNo, l.OfferListId })
             .ToListAsync(ct))
             .GroupBy(x => x.FgId).ToDictionary(g => g.Key, g => g.Last());
@@ -292,7 +292,7 @@ public class ReportService
                 Qa = o.QualityEngineer == null ? null : o.QualityEngineer.Name,
                 Tpi = o.TpiMember == null ? null : o.TpiMember.Name,
                 Heats = o.Lines.OrderBy(l => l.SlNo)
-                    .Select(l => o.Type == OfferType.ValveFg ? l.ValveSerialNo : l.HeatNo + "/" + l.MpiNo)
+                    .Select(l => o.Type == OfferType.Valve ? l.ValveSerialNo : l.HeatNo + "/" + l.MpiNo)
                     .ToList(),
             })
             .ToListAsync(ct);

@@ -54,7 +54,7 @@ public class SalesOrderService(AppDbContext db)
                 LineCount = x.Lines.Count,
                 TotalQty = x.Lines.Sum(l => (decimal?)l.OrderQty) ?? 0,
                 x.Status, x.Source, x.CreatedAt,
-                Offers = db.OfferLists.Count(o => o.SalesOrderId == x.Id && o.Status != OfferListStatus.Superseded),
+                Offers = db.OfferLists.Count(o => o.SalesOrderId == x.Id && o.Status != OfferStatus.Cancelled),
             }).ToListAsync(ct);
 
         // Progress per sales order: issued heat-number qty against ordered part qty.
@@ -81,7 +81,7 @@ public class SalesOrderService(AppDbContext db)
         // Only heat entries with Issued status count toward progress, and their quantities are
         // summed per line.
         var done = await db.HeatEntries.AsNoTracking()
-            .Where(h => lineIds.Contains(h.SalesOrderLineId) && h.Status == HeatStatus.Issued)
+            .Where(h => lineIds.Contains(h.SalesOrderLineId) && h.Status == HeatStatus.Completed)
             .GroupBy(h => h.SalesOrderLineId)
             .Select(g => new { g.Key, Qty = g.Sum(h => h.Qty) })
             .ToDictionaryAsync(x => x.Key, x => x.Qty, ct);
@@ -282,7 +282,7 @@ public class SalesOrderService(AppDbContext db)
         // Only parts in the Bom category are reported, in SortOrder. Heat entries for parts
         // outside this category never show up.
         var parts = await db.Parts.AsNoTracking()
-            .Where(p => p.Category == PartCategory.Bom).OrderBy(p => p.SortOrder).ToListAsync(ct);
+            .Where(p => p.Category == PartCategory.RawMaterial).OrderBy(p => p.SortOrder).ToListAsync(ct);
 
         // All statuses are loaded once and split per part in memory.
         var heat = await db.HeatEntries.AsNoTracking()
@@ -303,10 +303,10 @@ public class SalesOrderService(AppDbContext db)
             // Pending, Hydrotested, Issued and Rework.
             result.Add(new PartProgressDto(p.Id, p.Name, p.ShortName, order,
                 by.Sum(e => e.Qty),
-                by.Where(e => e.Status == HeatStatus.Pending).Sum(e => e.Qty),
-                by.Where(e => e.Status == HeatStatus.Hydrotested).Sum(e => e.Qty),
-                by.Where(e => e.Status == HeatStatus.Issued).Sum(e => e.Qty),
-                by.Where(e => e.Status == HeatStatus.Rework).Sum(e => e.Qty)));
+                by.Where(e => e.Status == HeatStatus.NotStarted).Sum(e => e.Qty),
+                by.Where(e => e.Status == HeatStatus.Offered).Sum(e => e.Qty),
+                by.Where(e => e.Status == HeatStatus.Completed).Sum(e => e.Qty),
+                by.Where(e => e.Status == HeatStatus.Rejected).Sum(e => e.Qty)));
         }
         return result;
     }

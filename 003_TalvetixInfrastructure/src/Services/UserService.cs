@@ -9,6 +9,7 @@
 using Microsoft.EntityFrameworkCore;
 using Talvetix.Application.Abstractions;
 using Talvetix.Application.DTOs;
+using Talvetix.Domain;
 using Talvetix.Domain.Entities;
 using Talvetix.Infrastructure.Persistence;
 using Talvetix.Infrastructure.Security;

@@ -65,7 +65,7 @@ public class ValveFgService
         // One query for all listed ids; offer lines on cancelled lists are dropped, and when a
         // valve has several remaining offer lines the last one returned for it is kept.
         var offers = (await _db.OfferListLines.AsNoTracking()
-            .Where(l => l.ValveFgEntryId != null && ids.Contains(l.ValveFgEntryId.Value) && l.OfferList.Status != OfferListStatus.Cancelled)
+            .Where(l => l.ValveFgEntryId != null && ids.Contains(l.ValveFgEntryId.Value) && l.OfferList.Status != OfferStatus.Cancelled)
             .Select(l => new { Id = l.ValveFgEntryId!.Value, l.OfferList.OfferNo, l.OfferListId })
             .ToListAsync(ct))
             .GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.Last());
@@ -98,7 +98,7 @@ public class ValveFgService
         // One query loads every approved heat of the line whose part has a non-zero role; Pick
         // then splits it per role in memory.
         var entries = await _db.HeatEntries.AsNoTracking()
-            .Include(x => x.Part).Where(x => x.SalesOrderLineId == lineId && x.Status == HeatStatus.Approved && x.Part.FgRole != 0)
+            .Include(x => x.Part).Where(x => x.SalesOrderLineId == lineId && x.Status == HeatStatus.Completed && x.Part.FgRole != 0)
             .OrderBy(x => x.HeatNo).ToListAsync(ct);
 
         List<HeatOption> Pick(FgRole role) => entries.Where(e => e.Part.FgRole == role)
@@ -145,7 +145,7 @@ public class ValveFgService
             entry = await _db.ValveFgEntries.FirstOrDefaultAsync(v => v.Id == id, ct)
                     ?? throw AppException.NotFound("Valve FG entry");
             // Only entries still in the Entered state may change.
-            if (entry.Status != HeatStatus.Entered)
+            if (entry.Status != HeatStatus.NotStarted)
                 throw AppException.Conflict("This valve is already offered for the hydro test. Cancel or correct the offer list to change it.");
             // On edit the entry's own old Qty is left out of the sum, so it can be resaved with
             // the same or a smaller quantity.
@@ -194,7 +194,7 @@ public class ValveFgService
                 ?? throw AppException.NotFound($"{role} heat number");
         if (e.SalesOrderLineId != lineId) throw new AppException($"The {role.ToString().ToLower()} heat number belongs to another line.");
         if (e.Part == null || e.Part.FgRole != role) throw new AppException($"{e.Part?.Name} cannot be used as the valve {role.ToString().ToLower()}.");
-        if (e.Status != HeatStatus.Approved) throw AppException.Conflict($"Heat {e.HeatNo} ({e.Part?.Name}) is not approved yet. Only approved heat numbers can be used for the Valve FG.", "not_approved");
+        if (e.Status != HeatStatus.Completed) throw AppException.Conflict($"Heat {e.HeatNo} ({e.Part?.Name}) is not approved yet. Only approved heat numbers can be used for the Valve FG.", "not_approved");
     }
 
     /// <summary>Creates numbered valve units for a line, up to the line's remaining order quantity.</summary>
@@ -250,7 +250,7 @@ public class ValveFgService
                     ?? throw AppException.NotFound("Valve FG entry");
         // An entry counts as offered if its status has moved past Entered or any offer line points
         // to it, including lines on cancelled lists.
-        var offered = entry.Status != HeatStatus.Entered
+        var offered = entry.Status != HeatStatus.NotStarted
                       || await _db.OfferListLines.AnyAsync(l => l.ValveFgEntryId == id, ct);
         if (offered) throw AppException.Conflict("Only valves that were never offered can be deleted.");
         _db.ValveFgEntries.Remove(entry);

@@ -259,14 +259,14 @@ public class DbSeeder
 
         var parts = new List<Part>
         {
-            new() { Code = "BODY-AW", Name = "Body - AW", ShortName = "Body-AW", PrerequisitePartId = bodyBw.Id, FgRole = FgRole.WeldOverlay, RequiresMpi = true, SortOrder = 20, Description = "Body after weld overlay (heat & MPI taken from Body - BW)", DefaultRemarkTemplateId = rid("BODY - WELD OVERLAY") },
-            new() { Code = "PLUG-AW", Name = "Plug - AW", ShortName = "Plug-AW", PrerequisitePartId = plugBw.Id, FgRole = FgRole.HardFacing, RequiresMpi = true, SortOrder = 40, Description = "Plug after hard facing (heat & MPI taken from Plug - BW)", DefaultRemarkTemplateId = rid("PLUG - HARD FACING") },
+            new() { Code = "BODY-AW", Name = "Body - AW", ShortName = "Body-AW", PrerequisitePartId = bodyBw.Id, FgRole = FgRole.Body, RequiresMpi = true, SortOrder = 20, Description = "Body after weld overlay (heat & MPI taken from Body - BW)", DefaultRemarkTemplateId = rid("BODY - WELD OVERLAY") },
+            new() { Code = "PLUG-AW", Name = "Plug - AW", ShortName = "Plug-AW", PrerequisitePartId = plugBw.Id, FgRole = FgRole.Plug, RequiresMpi = true, SortOrder = 40, Description = "Plug after hard facing (heat & MPI taken from Plug - BW)", DefaultRemarkTemplateId = rid("PLUG - HARD FACING") },
             new() { Code = "COVER", Name = "Cover", ShortName = "Cover", FgRole = FgRole.Cover, RequiresMpi = true, SortOrder = 50, DefaultRemarkTemplateId = rid("COVER-CASTINGS-CARBON STEEL-6") },
             new() { Code = "STEM", Name = "Stem", ShortName = "Stem", FgRole = FgRole.Stem, RequiresMpi = true, SortOrder = 60, DefaultRemarkTemplateId = rid("STEM & EQ") },
             new() { Code = "EQ-RING", Name = "EQ. Ring", ShortName = "EQ.Ring", RequiresMpi = true, SortOrder = 70, DefaultRemarkTemplateId = rid("STEM & EQ") },
             new() { Code = "DIAPHRAGM", Name = "Diaphragm", ShortName = "Diaphragm", RequiresMpi = true, SortOrder = 80, DefaultRemarkTemplateId = rid("DIAPHRAGM") },
             new() { Code = "STUD-NUT", Name = "Stud, Nut", ShortName = "Stud, Nut", RequiresMpi = false, SortOrder = 90, DefaultRemarkTemplateId = rid("STUD & NUT") },
-            new() { Code = "VALVE-FG", Name = "Valve FG", ShortName = "Valve FG", Category = PartCategory.FinishedValve, RequiresMpi = false, SortOrder = 100,
+            new() { Code = "VALVE-FG", Name = "Valve FG", ShortName = "Valve FG", Category = PartCategory.ValveFg, RequiresMpi = false, SortOrder = 100,
                 Description = "Finished valve — offered for the hydro / pressure test" },
         };
         // VALVE-FG is the only part here set to FinishedValve, so the component query below keeps
@@ -275,7 +275,7 @@ public class DbSeeder
         await _db.SaveChangesAsync(ct);
 
         // BOM positions follow the parts' SortOrder values, not their insertion order.
-        var components = await _db.Parts.Where(p => p.Category == PartCategory.Component)
+        var components = await _db.Parts.Where(p => p.Category == PartCategory.RawMaterial)
             .OrderBy(p => p.SortOrder).ToListAsync(ct);
 
         // standard plug-valve BOM: what goes into a body-to-bonnet assembly for testing
@@ -338,23 +338,23 @@ public class DbSeeder
             ("2\"HS%333C(BY-INCONEL)SKYLINE-HARBOR-NACE", "626125-04 Rev.5", "VE-077242-38", "1500", "ASTM A479 TY. 410", 4m),
             ("4\"HSG333C(BY-INCONEL)SKYLINE-HARBOR-NACE", "626125-04 Rev.6", "VE-077242-33", "2500", "ASTM A479 TY. 420", 5m),
         };
-        // Each tuple fills one line. SlNo and ClientSlNo are 10 to 60 from the index, Item3 goes
-        // to Size, Item4 to ValveType, and Rating gets 'Tag No.' plus the position, for example
+        // Each tuple fills one line. SlNo and PoSlNo are 10 to 60 from the index, Item3 goes
+        // to DataSheetNo, Item4 to PressureClass, and TagNo gets 'Tag No.' plus the position, for example
         // 'Tag No.3' for the third line. The returned order's lines drive the heat entries below.
         var order = await so.SaveAsync(null, new SaveSalesOrderRequest(
-            Number: "626125", CustomerId: contractor.Id, PoNumber: "4510009845", PoDate: new DateOnly(2026, 7, 2),
-            AmiralItemNo: "107000314048", DrawingNumber: "SKY-471-PVA-050022-A02", ProjectName: "SKYLINE TRANSFER PIPELINES PACKAGE 5B",
-            InspectionTestPlanNo: "ITP-PLUG-626125-01 Rev.2", CoverCertReportNos: "4.1, 4.2, 4.3, 4.4, 4.5", ConsigneeName: "HARBOR ENERGY", null,
+            SoNumber: "626125", CustomerId: contractor.Id, CustomerPoNo: "4510009845", DocDate: new DateOnly(2026, 7, 2),
+            InspectionLotNo: "107000314048", SaDummyPoNo: "SKY-471-PVA-050022-A02", ProjectTitle: "SKYLINE TRANSFER PIPELINES PACKAGE 5B",
+            ItpNo: "ITP-PLUG-626125-01 Rev.2", ItpClause: "4.1, 4.2, 4.3, 4.4, 4.5", EndClient: "HARBOR ENERGY", null,
             Status: SalesOrderStatus.InProgress, Lines: lines.Select((c, i) => new SaveSalesOrderLine(
-                Id: null, SlNo: (i + 1) * 10, ClientSlNo: (i + 1) * 10, ValveDescription: c.Item1,
-                MaterialCertReportNo: c.Item2, Size: c.Item3, Rating: "Tag No." + (i + 1), Model: null,
-                ValveType: c.Item4, MaterialGrade: c.Item5, OrderQty: c.Item6, BomId: bom.Id)).ToList()), ct);
+                Id: null, SlNo: (i + 1) * 10, PoSlNo: (i + 1) * 10, Description: c.Item1,
+                GadRefNo: c.Item2, DataSheetNo: c.Item3, TagNo: "Tag No." + (i + 1), Size: null,
+                PressureClass: c.Item4, MaterialGrade: c.Item5, OrderQty: c.Item6, BomId: bom.Id)).ToList()), ct);
 
         // ── SO 627187: a small plug-valve order ────────────
         await so.SaveAsync(null, new SaveSalesOrderRequest(
-            Number: "627187", CustomerId: trader.Id, PoNumber: "269776-Rev1", PoDate: new DateOnly(2026, 7, 2),
-            AmiralItemNo: null, DrawingNumber: null, ProjectName: null, InspectionTestPlanNo: null, CoverCertReportNos: null,
-            ConsigneeName: "HARBOR ENERGY", null, Status: SalesOrderStatus.InProgress, Lines: new List<SaveSalesOrderLine>
+            SoNumber: "627187", CustomerId: trader.Id, CustomerPoNo: "269776-Rev1", DocDate: new DateOnly(2026, 7, 2),
+            InspectionLotNo: null, SaDummyPoNo: null, ProjectTitle: null, ItpNo: null, ItpClause: null,
+            EndClient: "HARBOR ENERGY", null, Status: SalesOrderStatus.InProgress, Lines: new List<SaveSalesOrderLine>
             {
                 new(null, 10, 10, "15 F51-6 SHELL LOCKABLE WREN ASSY W10100", null, null, null, null, null, null, 109m, bom.Id),
                 new(null, 20, 20, "WRENCH/LA ASSY DN80 F51_52 304/304L", null, null, null, null, null, null, 12m, bom.Id),
@@ -384,9 +384,9 @@ public class DbSeeder
             // Body - BW (full inspection)
             var bodyBw = await heat.SaveAsync(null, new SaveHeatEntryRequest(
                 line.Id, partsByCode["BODY-BW"].Id, "HT" + n.ToString("0000"), "B" + mtc,
-                SchematicNo: "RT" + (line.SlNo / 10).ToString("00"), RevNo: null, QuantityTested: "10",
-                QuantityUnderPressureTest: line.OrderQty, Grade: line.MaterialGrade,
-                SupplierId: supplierIdList[(line.SlNo / 10) % supplierIdList.Count], TestDuration: null, PartTest: null, TestDate: heatDate), ct);
+                RtNo: "RT" + (line.SlNo / 10).ToString("00"), HtbNo: null, ItpClass: "10",
+                Qty: line.OrderQty, MaterialGrade: line.MaterialGrade,
+                SupplierId: supplierIdList[(line.SlNo / 10) % supplierIdList.Count], SourceHeatEntryId: null, Remarks: null, EntryDate: heatDate), ct);
             // Only the entry id of each pair is read later, when these entries are attached to
             // offers.
             bodyIds.Add((line.Id, bodyBw.Entry.Id));
@@ -394,18 +394,18 @@ public class DbSeeder
             // Plug - BW
             var plugBw = await heat.SaveAsync(null, new SaveHeatEntryRequest(
                 line.Id, partsByCode["PLUG-BW"].Id, "HT" + (n + 10).ToString("0000"), "B" + (mtc + 20), null, null, "10", line.OrderQty,
-                line.MaterialGrade, supplierIdList[(line.SlNo / 10 + 1) % supplierIdList.Count], null, null, TestDate: heatDate), ct);
+                line.MaterialGrade, supplierIdList[(line.SlNo / 10 + 1) % supplierIdList.Count], null, null, EntryDate: heatDate), ct);
             plugIds.Add((line.Id, plugBw.Entry.Id));
 
             // Cover + Stem (only needed once per size, but cheap to add to all)
             await heat.SaveAsync(null, new SaveHeatEntryRequest(
                 line.Id, partsByCode["COVER"].Id, "HT" + (n + 20).ToString("0000"), "M" + (15800 + line.SlNo), null, null, "10",
-                line.OrderQty, line.MaterialGrade, supplierIdList[2], null, null, TestDate: heatDate), ct);
+                line.OrderQty, line.MaterialGrade, supplierIdList[2], null, null, EntryDate: heatDate), ct);
             // Stem entries always use grade ASTM A479 TY. 410 and supplier index 3, whatever grade
             // the line itself has.
             await heat.SaveAsync(null, new SaveHeatEntryRequest(
                 line.Id, partsByCode["STEM"].Id, "HT" + (n + 30).ToString("0000"), "M" + (16800 + line.SlNo), null, null, "10",
-                line.OrderQty, "ASTM A479 TY. 410", supplierIdList[3], null, null, TestDate: heatDate), ct);
+                line.OrderQty, "ASTM A479 TY. 410", supplierIdList[3], null, null, EntryDate: heatDate), ct);
 
             // The counters advance only after all four entries of a line are saved, so the four
             // entries of one line share the same n and mtc.
@@ -420,45 +420,45 @@ public class DbSeeder
 
         // Each offer carries a single heat entry, so its result is recorded against Lines[0]. This
         // offer leaves UseSalesOrderLine false, and the second body offer sets it to true.
-        var offerBody = await offers.CreateAsync(new CreateOfferRequest(OfferType.Test, line10.Id,
+        var offerBody = await offers.CreateAsync(new CreateOfferRequest(OfferType.RawMaterial, line10.Id,
             partsByCode["BODY-BW"].Id, new DateOnly(2026, 7, 14), [bodyIds[0].EntryId],
-            UseSalesOrderLine: false, RemarkTemplateId: partsByCode["BODY-BW"].DefaultRemarkTemplateId, null,
-            QaEngineerId: qa, TpiMemberId: tpi), ct);
+            WithAnnexure: false, RemarkTemplateId: partsByCode["BODY-BW"].DefaultRemarkTemplateId, null,
+            QualityEngineerId: qa, TpiMemberId: tpi), ct);
         await offers.RecordResultsAsync(offerBody.Id, new RecordResultsRequest([
-            new OfferResultItem(offerBody.Lines[0].Id, OfferLineResult.Accepted, new DateOnly(2026, 7, 16), null)]), ct);
+            new OfferResultItem(offerBody.Lines[0].Id, OfferLineResult.Approved, new DateOnly(2026, 7, 16), null)]), ct);
 
-        var offerBody2 = await offers.CreateAsync(new CreateOfferRequest(OfferType.Test, line20.Id,
+        var offerBody2 = await offers.CreateAsync(new CreateOfferRequest(OfferType.RawMaterial, line20.Id,
             partsByCode["BODY-BW"].Id, new DateOnly(2026, 7, 15), [bodyIds[1].EntryId],
-            UseSalesOrderLine: true, RemarkTemplateId: partsByCode["BODY-BW"].DefaultRemarkTemplateId, null,
-            QaEngineerId: qa, TpiMemberId: tpi), ct);
+            WithAnnexure: true, RemarkTemplateId: partsByCode["BODY-BW"].DefaultRemarkTemplateId, null,
+            QualityEngineerId: qa, TpiMemberId: tpi), ct);
         await offers.RecordResultsAsync(offerBody2.Id, new RecordResultsRequest([
-            new OfferResultItem(offerBody2.Lines[0].Id, OfferLineResult.Accepted, new DateOnly(2026, 7, 17), null)]), ct);
+            new OfferResultItem(offerBody2.Lines[0].Id, OfferLineResult.Approved, new DateOnly(2026, 7, 17), null)]), ct);
 
         // The plug offers pass no TPI member, unlike the body offers.
-        var offerPlug = await offers.CreateAsync(new CreateOfferRequest(OfferType.Test, line10.Id,
+        var offerPlug = await offers.CreateAsync(new CreateOfferRequest(OfferType.RawMaterial, line10.Id,
             partsByCode["PLUG-BW"].Id, new DateOnly(2026, 7, 18), [plugIds[0].EntryId], false,
-            partsByCode["PLUG-BW"].DefaultRemarkTemplateId, null, QaEngineerId: qa, TpiMemberId: null), ct);
+            partsByCode["PLUG-BW"].DefaultRemarkTemplateId, null, QualityEngineerId: qa, TpiMemberId: null), ct);
         await offers.RecordResultsAsync(offerPlug.Id, new RecordResultsRequest([
-            new OfferResultItem(offerPlug.Lines[0].Id, OfferLineResult.Accepted, new DateOnly(2026, 7, 20), null)]), ct);
+            new OfferResultItem(offerPlug.Lines[0].Id, OfferLineResult.Approved, new DateOnly(2026, 7, 20), null)]), ct);
 
         // a rejection on line 20's plug
-        var offerPlug2 = await offers.CreateAsync(new CreateOfferRequest(OfferType.Test, line20.Id,
+        var offerPlug2 = await offers.CreateAsync(new CreateOfferRequest(OfferType.RawMaterial, line20.Id,
             partsByCode["PLUG-BW"].Id, new DateOnly(2026, 7, 21), [plugIds[1].EntryId], false,
-            partsByCode["PLUG-BW"].DefaultRemarkTemplateId, null, QaEngineerId: qa, TpiMemberId: null), ct);
+            partsByCode["PLUG-BW"].DefaultRemarkTemplateId, null, QualityEngineerId: qa, TpiMemberId: null), ct);
         await offers.RecordResultsAsync(offerPlug2.Id, new RecordResultsRequest([
             new OfferResultItem(offerPlug2.Lines[0].Id, OfferLineResult.Rejected, new DateOnly(2026, 7, 22), "Surface defect on seating area")]), ct);
         // copy-from-source: Body - AW on line 10 takes its heat numbers from Body - BW, then gets offered
         await heat.CopyFromSourceAsync(new CopyFromSourceRequest(order.Id, partsByCode["BODY-AW"].Id, line10.Id), ct);
         var bodyAw = await _db.HeatEntries.AsNoTracking().FirstAsync(h => h.SalesOrderLineId == line10.Id && h.PartId == partsByCode["BODY-AW"].Id, ct);
         // Dated today with no recorded result, so this offer stays open.
-        await offers.CreateAsync(new CreateOfferRequest(OfferType.Test, line10.Id, partsByCode["BODY-AW"].Id,
+        await offers.CreateAsync(new CreateOfferRequest(OfferType.RawMaterial, line10.Id, partsByCode["BODY-AW"].Id,
             DateOnly.FromDateTime(DateTime.Today), [bodyAw.Id], false,
-            partsByCode["BODY-AW"].DefaultRemarkTemplateId, null, QaEngineerId: qa, TpiMemberId: tpi), ct);
+            partsByCode["BODY-AW"].DefaultRemarkTemplateId, null, QualityEngineerId: qa, TpiMemberId: tpi), ct);
 
         // an in-progress component on line 10 cover — so one serial sits at a non-final stage
         var cover = await _db.HeatEntries.AsNoTracking().FirstAsync(h => h.SalesOrderLineId == line10.Id && h.PartId == partsByCode["COVER"].Id, ct);
-        await offers.CreateAsync(new CreateOfferRequest(OfferType.Test, line10.Id, partsByCode["COVER"].Id,
+        await offers.CreateAsync(new CreateOfferRequest(OfferType.RawMaterial, line10.Id, partsByCode["COVER"].Id,
             DateOnly.FromDateTime(DateTime.Today.AddDays(-2)), [cover.Id], true,
-            partsByCode["COVER"].DefaultRemarkTemplateId, null, QaEngineerId: qa, TpiMemberId: tpi), ct);
+            partsByCode["COVER"].DefaultRemarkTemplateId, null, QualityEngineerId: qa, TpiMemberId: tpi), ct);
     }
 }
