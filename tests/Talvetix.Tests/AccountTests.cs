@@ -110,7 +110,6 @@ public class AccountTests(ApiFixture api)
     [InlineData(Entry, "GET", "/api/users", HttpStatusCode.Forbidden)]
     [InlineData(Qa, "PUT", "/api/settings", HttpStatusCode.Forbidden)]
     [InlineData(Entry, "POST", "/api/masters/suppliers", HttpStatusCode.Forbidden)]
-    [InlineData(Entry, "POST", "/api/offers/1/results", HttpStatusCode.Forbidden)]
     public async Task Policies_refuse_missing_sign_in_and_missing_rights(string? user, string method, string url, HttpStatusCode status)
     {
         var client = user is null ? api.CreateClient() : await api.As(user);

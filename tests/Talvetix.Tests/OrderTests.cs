@@ -97,14 +97,20 @@ public class OrderTests(ApiFixture api)
     public async Task Data_sheet_refuses_other_files()
     {
         var entry = await api.As(Entry);
-        await Fails(await entry.PostAsync("/api/data-sheet/preview", Upload([1, 2, 3], "orders.xls")), HttpStatusCode.BadRequest);
-        await Fails(await entry.PostAsync("/api/data-sheet/import", Upload([], "orders.xlsx")), HttpStatusCode.BadRequest);
-        await Fails(await entry.PostAsync("/api/data-sheet/import", Upload([1, 2, 3], "orders.xlsx")), HttpStatusCode.BadRequest);
+        async Task Refused(string url, byte[] bytes, string name, string message)
+        {
+            var response = await entry.PostAsync(url, Upload(bytes, name));
+            await Fails(response, HttpStatusCode.BadRequest);
+            Assert.Contains(message, await response.Content.ReadAsStringAsync());
+        }
+        await Refused("/api/data-sheet/preview", [1, 2, 3], "orders.xls", "Upload an .xlsx file");
+        await Refused("/api/data-sheet/import", [], "orders.xlsx", "Choose the Data Sheet");
+        await Refused("/api/data-sheet/import", [1, 2, 3], "orders.xlsx", "Could not read the file");
 
         using var workbook = new XLWorkbook();
         workbook.AddWorksheet("Empty").Cell(1, 1).Value = "No header here";
         var stream = new MemoryStream();
         workbook.SaveAs(stream);
-        await Fails(await entry.PostAsync("/api/data-sheet/preview", Upload(stream.ToArray(), "orders.XLSM")), HttpStatusCode.BadRequest);
+        await Refused("/api/data-sheet/preview", stream.ToArray(), "orders.XLSM", "No sheet in this file has the Data Sheet header");
     }
 }

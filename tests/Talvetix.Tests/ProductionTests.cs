@@ -119,6 +119,7 @@ public class ProductionTests(ApiFixture api)
         await Fails(await PostOffer(OfferType.Valve, lineId, null, valves[1].Id), HttpStatusCode.Conflict, "offer_blocked");
         await Fails(await PostOffer(OfferType.Valve, lineId, null, valve.Id), HttpStatusCode.Conflict, "offer_blocked");
         Assert.Equal(HttpStatusCode.NoContent, (await entry.DeleteAsync($"/api/valve-fg/{valves[1].Id}")).StatusCode);
+        Assert.Equal(valve.Id, (await Read<List<ValveFgDto>>(await entry.GetAsync($"/api/valve-fg?salesOrderId={so.Id}"))).Single().Id);
 
         var blank = await Read<HydroTestSpecDto>(await entry.GetAsync($"/api/valve-fg/hydro-test/{lineId}"));
         Assert.Equal(("Horizontal", null), (blank.TestOrientationVds, blank.SeatPressure));
