@@ -194,6 +194,7 @@ public class ProductionTests(ApiFixture api)
         Assert.Empty(await Read<List<ValveFgDto>>(await entry.GetAsync($"/api/reports/valve-fg?salesOrderId={so.Id}")));
         var register = await Read<List<OfferRegisterRow>>(await entry.GetAsync($"/api/reports/offer-register?salesOrderId={so.Id}&from=2026-07-15&to=2026-07-18"));
         Assert.Equal([new DateOnly(2026, 7, 15), new DateOnly(2026, 7, 18)], register.Select(r => r.OfferDate).Order());
-        Assert.Equal((1, 0), (register.Single(r => r.OfferDate.Day == 18).Approved, register.Single(r => r.OfferDate.Day == 18).Pending));
+        var plugOffer = register.Single(r => r.OfferDate.Day == 18);
+        Assert.Equal((1, 0), (plugOffer.Approved, plugOffer.Pending));
     }
 }
