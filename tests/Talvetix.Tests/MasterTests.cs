@@ -75,7 +75,8 @@ public class MasterTests(ApiFixture api)
         await Fails(await qa.PutAsJsonAsync($"/api/masters/boms/{bom.Id}", Bom(code, Item(stem, 0, 10))), HttpStatusCode.BadRequest);
         var edited = await Read<BomDto>(await qa.PutAsJsonAsync($"/api/masters/boms/{bom.Id}", Bom(code, Item(bodyBw, 1, 10), Item(bodyAw, 1, 20))));
         Assert.Equal(2, edited.Items.Count);
-        await Fails(await qa.PostAsJsonAsync("/api/masters/boms", Bom(code, Item(stem, 1, 10))), HttpStatusCode.Conflict);
+        await Fails(await qa.PostAsJsonAsync("/api/masters/boms", Bom(code, Item(stem, 1, 10)) with { IsDefault = true }), HttpStatusCode.Conflict);
+        Assert.True((await Read<List<BomDto>>(await qa.GetAsync("/api/masters/boms"))).Single(b => b.Code == "PLUG-STD").IsDefault);
 
         Assert.Equal(HttpStatusCode.NoContent, (await qa.DeleteAsync($"/api/masters/boms/{bom.Id}")).StatusCode);
         await Fails(await qa.GetAsync($"/api/masters/boms/{bom.Id}"), HttpStatusCode.NotFound);

@@ -38,6 +38,10 @@ public class OrderTests(ApiFixture api)
         Assert.Equal(5m, progress.Single(p => p.PartName == "Cover").RequiredQty);
 
         await Fails(await qa.PutAsJsonAsync($"/api/sales-orders/{so.Id}", Edit(so, Line(so.Lines[0], 2), Line(so.Lines[1], 2))), HttpStatusCode.Conflict);
+        var cover = await Read<SaveHeatEntryResult>(await qa.PostAsJsonAsync("/api/heat-entries", new SaveHeatEntryRequest(so.Lines[1].Id,
+            await api.PartId("COVER"), "HC1", api.Unique("MC"), null, null, null, 2, null, null, null, null, null)));
+        await Fails(await qa.PutAsJsonAsync($"/api/sales-orders/{so.Id}", Edit(so, Line(so.Lines[0], 3), Line(so.Lines[1], 1))), HttpStatusCode.Conflict);
+        Assert.Equal(HttpStatusCode.NoContent, (await qa.DeleteAsync($"/api/heat-entries/{cover.Entry.Id}")).StatusCode);
         await Fails(await qa.PutAsJsonAsync($"/api/sales-orders/{so.Id}", Edit(so, Line(so.Lines[1], 2))), HttpStatusCode.Conflict);
         await Fails(await qa.PostAsJsonAsync("/api/sales-orders", Edit(so, Line(so.Lines[1], 2) with { Id = null })), HttpStatusCode.Conflict);
         await Fails(await qa.PutAsJsonAsync($"/api/sales-orders/{so.Id}", Edit(so, Line(so.Lines[0], 3), Line(so.Lines[1], 0))), HttpStatusCode.BadRequest);

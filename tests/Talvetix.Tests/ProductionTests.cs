@@ -190,6 +190,13 @@ public class ProductionTests(ApiFixture api)
         var summary = await Read<List<PartSummaryRow>>(await entry.GetAsync($"/api/reports/part-summary?salesOrderId={so.Id}"));
         Assert.Equal((29m, 16m, 13m, 0m), summary.Where(r => r.PartId == bodyBw).Select(r => (r.TotalOrderQty, r.Completed, r.NotStarted, r.NotEntered)).Single());
         Assert.Equal(6m, summary.Single(r => r.PartName == "Plug - BW").Rejected);
+        // An SO number that storage order puts past the 3000-line cap is still summed whole.
+        var lines = Enumerable.Range(1, 2999).Select(i => new SaveSalesOrderLine(null, i, null, "Bulk valve", null, null, null, null, null, null, 1, null)).ToList();
+        var big = await Read<SalesOrderDto>(await (await api.As(Qa)).PostAsJsonAsync("/api/sales-orders", new SaveSalesOrderRequest(api.Unique("99"),
+            (await api.Lookups()).Customers[0].Id, null, null, null, null, null, null, null, null, null, SalesOrderStatus.InProgress, lines)));
+        var all = await Read<List<PartSummaryRow>>(await entry.GetAsync("/api/reports/part-summary"));
+        Assert.Equal(2999m, all.Single(r => r.SoNumber == big.SoNumber && r.PartName == "Cover").TotalOrderQty);
+        Assert.Equal(HttpStatusCode.NoContent, (await (await api.As(Qa)).DeleteAsync($"/api/sales-orders/{big.Id}")).StatusCode);
 
         Assert.Empty(await Read<List<ValveFgDto>>(await entry.GetAsync($"/api/reports/valve-fg?salesOrderId={so.Id}")));
         var register = await Read<List<OfferRegisterRow>>(await entry.GetAsync($"/api/reports/offer-register?salesOrderId={so.Id}&from=2026-07-15&to=2026-07-18"));

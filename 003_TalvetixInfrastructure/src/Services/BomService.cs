@@ -114,6 +114,8 @@ public class BomService(AppDbContext db)
         }).ToList();
 
         // only one default
+        // The clearing and the save share one transaction, so a failed save keeps the old default.
+        await using var tx = await db.Database.BeginTransactionAsync(ct);
         if (r.IsDefault)
         {
             // For a new BOM the filter compares with 0, so every stored default is cleared. The
@@ -127,6 +129,7 @@ public class BomService(AppDbContext db)
         try { await db.SaveChangesAsync(ct); }
         catch (DbUpdateException ex) when (DbErrors.IsUniqueViolation(ex))
         { throw AppException.Conflict("A BOM with this code already exists."); }
+        await tx.CommitAsync(ct);
 
         // SaveChangesAsync sets the id of a new BOM, and the reload adds part names and usage.
         return await GetAsync(bom.Id, ct);

@@ -232,8 +232,12 @@ public class HeatEntryService
     /// </summary>
     public async Task<SaveHeatEntryResult> SaveAsync(int? id, SaveHeatEntryRequest r, CancellationToken ct)
     {
-        var line = await LoadLineAsync(r.SalesOrderLineId, ct);
-        var part = await _db.Parts.AsNoTracking().FirstOrDefaultAsync(p => p.Id == r.PartId, ct)
+        // An edited row keeps its own line and part, so the checks below run against those.
+        var own = id == null ? null : await _db.HeatEntries.AsNoTracking().Where(h => h.Id == id)
+            .Select(h => new { h.SalesOrderLineId, h.PartId }).FirstOrDefaultAsync(ct);
+        var line = await LoadLineAsync(own?.SalesOrderLineId ?? r.SalesOrderLineId, ct);
+        var partId = own?.PartId ?? r.PartId;
+        var part = await _db.Parts.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partId, ct)
             ?? throw AppException.NotFound("Part");
         // Valve FG parts are refused here before any other check.
         if (part.Category == PartCategory.ValveFg)
@@ -306,8 +310,10 @@ public class HeatEntryService
         if (r.Qty <= 0) throw new AppException("Quantity must be greater than zero.");
 
         // An MPI/DP number is unique per part and financial year: it may only repeat for the
-        // same heat number within the same sales order.
-        var fy = Talvetix.Application.Abstractions.FinancialYear.Of(r.EntryDate ?? DateOnly.FromDateTime(DateTime.Today), settings.FyStartMonth);
+        // same heat number within the same sales order. An edited row without an entry date keeps
+        // its own financial year, so the check runs against that year.
+        var fy = r.EntryDate is null && existing is not null ? existing.FinancialYear
+            : Talvetix.Application.Abstractions.FinancialYear.Of(r.EntryDate ?? DateOnly.FromDateTime(DateTime.Today), settings.FyStartMonth);
         // A clash is another row of the same part, MPI and financial year that has a different
         // heat or belongs to another sales order. For example, MPI M1 on heat H1 in an order may
         // be entered again with H1 in that order, but entering it with H2 fails with

@@ -190,9 +190,10 @@ public class PartService
             // part 7 already requires part 5.
             if (pre.PrerequisitePartId == id && id is not null) throw new AppException("Prerequisites cannot loop.");
         }
-        // Allows at most one other active part per non-None FgRole. On update, id excludes the
-        // part itself. For a new part, it compares against 0.
-        if (r.FgRole != FgRole.None && await _db.Parts
+        // Allows at most one other active part per non-None FgRole; an inactive part feeds no
+        // column, so it is not checked. On update, id excludes the part itself. For a new part,
+        // it compares against 0.
+        if (r.FgRole != FgRole.None && r.IsActive && await _db.Parts
                 .AnyAsync(p => p.FgRole == r.FgRole && p.Id != (id ?? 0) && p.IsActive, ct))
             throw AppException.Conflict($"Another active part already feeds the Valve FG '{r.FgRole}' column.");
 

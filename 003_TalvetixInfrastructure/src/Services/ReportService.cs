@@ -172,7 +172,10 @@ public class ReportService
             Items = l.Bom == null
                 ? null
                 : l.Bom.Items.Select(i => new { i.PartId, i.QtyPerValve }).ToList(),
-        }).Take(3000).ToListAsync(ct);
+        }).OrderByDescending(l => l.SoNumber).ThenBy(l => l.Id).Take(3001).ToListAsync(ct);
+        // Past the cap of 3000 lines the last SO number read may be cut short, so its lines are
+        // left out and every SO number that remains is summed whole.
+        if (lineRows.Count > 3000) { var cut = lineRows[^1].SoNumber; lineRows.RemoveAll(l => l.SoNumber == cut); }
         var lineIds = lineRows.Select(l => l.Id).ToList();
 
         // Unlike the status grid, inactive valve parts are included, so history on retired parts
@@ -240,11 +243,12 @@ public class ReportService
         // that order.
         var items = await q.OrderBy(v => v.SalesOrderLine!.SalesOrder!.SoNumber).ThenBy(v => v.SalesOrderLine!.SlNo).ThenBy(v => v.ValveSerialNo).Take(5000).ToListAsync(ct);
 
-        // Each FG entry's offer pull, headline offers only — same rule as Heat Details; the last one read is kept.
+        // Each FG entry's offer pull, headline offers only — same rule as Heat Details; read in line order, so the last pull is kept.
         var ids = items.Select(v => v.Id).ToList();
         // Keyed by FG entry id, so each valve gets at most one offer.
         var offers = (await _db.OfferListLines.AsNoTracking()
             .Where(l => l.ValveFgEntryId != null && ids.Contains(l.ValveFgEntryId.Value) && l.OfferList!.Status != OfferStatus.Cancelled)
+            .OrderBy(l => l.Id)
             .Select(l => new { FgId = l.ValveFgEntryId!.Value, l.OfferList!.OfferNo, l.OfferListId })
             .ToListAsync(ct))
             .GroupBy(x => x.FgId).ToDictionary(g => g.Key, g => g.Last());

@@ -213,15 +213,16 @@ public class SalesOrderService(AppDbContext db)
             else
             {
                 var heat = await db.HeatEntries.Where(h => h.SalesOrderLineId == line.Id)
-                    .GroupBy(h => h.PartId).Select(g => g.Sum(h => h.Qty)).ToListAsync(ct);
-                // The per-valve factor is the largest QtyPerValve on the BOM. It is 1 when the
-                // line has no BOM or the BOM has no items.
-                var bomQty = line.BomId == null ? 1m
-                    : await db.BomItems.Where(i => i.BomId == line.BomId).MaxAsync(i => (decimal?)i.QtyPerValve, ct) ?? 1m;
-                // Example: if OrderQty is cut to 4 and the factor is 2, the limit is 8. A part
-                // with heat entries totalling 10 then rejects the change.
-                if (heat.Count > 0 && heat.Max() > l.OrderQty * bomQty)
-                    throw AppException.Conflict($"Line {line.SlNo}: heat numbers for {heat.Max():0.##} are already entered, so the quantity cannot go below that.");
+                    .GroupBy(h => h.PartId).Select(g => new { PartId = g.Key, Qty = g.Sum(h => h.Qty) }).ToListAsync(ct);
+                // Each part's per-valve factor is its own QtyPerValve on the BOM. It is 1 when the
+                // line has no BOM or the part is not on it.
+                var bomQty = line.BomId == null ? new Dictionary<int, decimal>()
+                    : await db.BomItems.Where(i => i.BomId == line.BomId).ToDictionaryAsync(i => i.PartId, i => i.QtyPerValve, ct);
+                // Example: if OrderQty is cut to 4 and the part's factor is 2, the limit is 8. A
+                // part with heat entries totalling 10 then rejects the change.
+                var over = heat.FirstOrDefault(h => h.Qty > l.OrderQty * bomQty.GetValueOrDefault(h.PartId, 1m));
+                if (over != null)
+                    throw AppException.Conflict($"Line {line.SlNo}: heat numbers for {over.Qty:0.##} are already entered, so the quantity cannot go below that.");
             }
             line.SlNo = l.SlNo;
             line.PoSlNo = l.PoSlNo;

@@ -63,9 +63,10 @@ public class ValveFgService
         // Offer location: the latest offer list each valve unit is on (cancelled lists don't count).
         var ids = list.Select(v => v.Id).ToList();
         // One query for all listed ids; offer lines on cancelled lists are dropped, and when a
-        // valve has several remaining offer lines the last one returned for it is kept.
+        // valve has several remaining offer lines the one on the latest offer list is kept.
         var offers = (await _db.OfferListLines.AsNoTracking()
             .Where(l => l.ValveFgEntryId != null && ids.Contains(l.ValveFgEntryId.Value) && l.OfferList.Status != OfferStatus.Cancelled)
+            .OrderBy(l => l.OfferListId)
             .Select(l => new { Id = l.ValveFgEntryId!.Value, l.OfferList.OfferNo, l.OfferListId })
             .ToListAsync(ct))
             .GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.Last());
@@ -115,7 +116,10 @@ public class ValveFgService
     /// </summary>
     public async Task<ValveFgDto> SaveAsync(int? id, SaveValveFgRequest r, CancellationToken ct)
     {
-        var line = await _db.SalesOrderLines.AsNoTracking().FirstOrDefaultAsync(l => l.Id == r.SalesOrderLineId, ct)
+        // An edited entry keeps its own line, so the checks below run against that line.
+        var lineId = id == null ? r.SalesOrderLineId
+            : await _db.ValveFgEntries.Where(v => v.Id == id).Select(v => (int?)v.SalesOrderLineId).FirstOrDefaultAsync(ct) ?? r.SalesOrderLineId;
+        var line = await _db.SalesOrderLines.AsNoTracking().FirstOrDefaultAsync(l => l.Id == lineId, ct)
                    ?? throw AppException.NotFound("Sales order line");
         // Serials are trimmed and uppercased before the uniqueness check, so "vf-1" and "VF-1 "
         // count as the same serial.
