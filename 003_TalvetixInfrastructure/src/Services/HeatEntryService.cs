@@ -398,9 +398,9 @@ public class HeatEntryService
         // With no new source, an edited row keeps its earlier source link.
         entry.SourceHeatEntryId = source?.Id ?? existing?.SourceHeatEntryId;
         entry.Remarks = r.Remarks?.Trim();
-        // On an edit, keep the row's financial year unless its entry date is explicitly set.
-        // A fresh row gets the financial year of its entry date (today when none is given).
-        if (existing is null || r.EntryDate is not null) entry.FinancialYear = fy;
+        // fy is already the row's own financial year on an edit without an entry date; otherwise
+        // it is that of the entry date (today when none is given).
+        entry.FinancialYear = fy;
         // Only new rows need Add, because an edited row is already tracked from its earlier load.
         if (existing is null) _db.HeatEntries.Add(entry);
 
