@@ -1,7 +1,7 @@
 /*
- * Immutable positional records carry dashboard data: inspection offer register rows, labelled
- * chart values, per-part status counts and sales-order progress summaries, with no logic beyond
- * record value equality.
+ * Immutable positional records carry dashboard data: the computed dashboard figures, inspection
+ * offer register rows, labelled chart values, per-part status counts and sales-order progress
+ * summaries, with no logic beyond record value equality.
  */
 using Talvetix.Domain;
 
@@ -32,3 +32,16 @@ public record OfferRegisterRow(
 public record ChartPoint(string Label, decimal Value, decimal Value2 = 0);
 public record PartStatusPoint(string Part, decimal NotStarted, decimal InProcess, decimal Completed, decimal Rejected);
 public record SoProgressItem(int Id, string SoNumber, string CustomerName, int ProgressPct, decimal TotalQty, int Lines);
+
+/// <summary>
+/// Counts are ints while ValvesOrdered is decimal, so ordered valve quantities need not be whole
+/// numbers.
+/// </summary>
+public record DashboardDto(
+    int OpenSalesOrders, int TotalLines, decimal ValvesOrdered, int HeatEntries,
+    int NotStarted, int InProcess, int Completed, int Rejected,
+    int OffersThisMonth, int RmoOffersThisMonth, int HydroOffersThisMonth,
+    int PendingResults, int ValvesReadyForHydro, int ValvesTested,
+    List<ChartPoint> MonthlyOffers, List<PartStatusPoint> PartStatus,
+    List<OfferListItem> RecentOffers, List<SoProgressItem> SoProgress,
+    List<PendingResultDto> OldestPending);
