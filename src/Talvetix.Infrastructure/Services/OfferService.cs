@@ -24,17 +24,17 @@ namespace Talvetix.Infrastructure.Services;
 /// </summary>
 public class OfferService
 {
-    private readonly AppDbContext qm;
-    private readonly SettingsService qn;
+    private readonly AppDbContext _db;
+    private readonly SettingsService _settings;
 
     /// <summary>
-    /// Keeps the database context in qm and the settings service in qn; prefixes, serial digits and
-    /// company header captions all come from qn.GetEntityAsync.
+    /// Keeps the database context in _db and the settings service in _settings; prefixes, serial
+    /// digits and company header captions all come from _settings.GetEntityAsync.
     /// </summary>
     public OfferService(AppDbContext db, SettingsService settings)
     {
-        qm = db;
-        qn = settings;
+        _db = db;
+        _settings = settings;
     }
 
     /// <summary>
@@ -43,30 +43,30 @@ public class OfferService
     /// </summary>
     public async Task<PagedResult<OfferListItem>> ListAsync(OfferType? type, OfferStatus? status, int? salesOrderId, DateOnly? from, DateOnly? to, string? search, bool includeCancelled, int page, int pageSize, CancellationToken ct)
     {
-        IQueryable<OfferList> qx = qm.OfferLists.AsNoTracking().AsQueryable();
-        if (type.HasValue) qx = qx.Where(o => (int?)o.Type == (int?)type.Value);
-        if (status.HasValue) qx = qx.Where(o => (int?)o.Status == (int?)status.Value);
-        else if (!includeCancelled) qx = qx.Where(o => o.Status != OfferStatus.Cancelled);
-        if (salesOrderId.HasValue) qx = qx.Where(o => o.SalesOrderId == salesOrderId);
-        if (from.HasValue) qx = qx.Where(o => o.OfferDate >= from);
-        if (to.HasValue) qx = qx.Where(o => o.OfferDate <= to);
+        IQueryable<OfferList> query = _db.OfferLists.AsNoTracking();
+        if (type.HasValue) query = query.Where(o => o.Type == type.Value);
+        if (status.HasValue) query = query.Where(o => o.Status == status.Value);
+        else if (!includeCancelled) query = query.Where(o => o.Status != OfferStatus.Cancelled);
+        if (salesOrderId.HasValue) query = query.Where(o => o.SalesOrderId == salesOrderId);
+        if (from.HasValue) query = query.Where(o => o.OfferDate >= from);
+        if (to.HasValue) query = query.Where(o => o.OfferDate <= to);
         if (!string.IsNullOrWhiteSpace(search))
         {
             // The search matches the offer number, SO number or customer name, or any line's heat,
             // MPI or valve serial; null line fields are turned into empty strings before lowering.
             var q = Like.Term(search);
-            qx = qx.Where(o => o.OfferNo.ToLower().Contains(q) || o.SalesOrder.SoNumber.ToLower().Contains(q) || o.SalesOrder.Customer.Name.ToLower().Contains(q)
+            query = query.Where(o => o.OfferNo.ToLower().Contains(q) || o.SalesOrder.SoNumber.ToLower().Contains(q) || o.SalesOrder.Customer.Name.ToLower().Contains(q)
                 || o.Lines.Any(l => (l.HeatNo ?? "").ToLower().Contains(q) || (l.MpiNo ?? "").ToLower().Contains(q) || (l.ValveSerialNo ?? "").ToLower().Contains(q)));
         }
         // The total is counted on the filtered query before paging, so it reflects every match and
         // not just the current page.
-        var total = await qx.CountAsync(ct);
+        var total = await query.CountAsync(ct);
         // Pages are zero-based and a negative page acts as page 0; for example, page 2 with
         // pageSize 50 skips 100 rows and takes 50.
         pageSize = Math.Clamp(pageSize, 1, 200);
         // Newest offer date comes first, and offers on the same date are ordered by creation time,
         // newest first.
-        var items = await Project(qx.OrderByDescending(o => o.OfferDate).ThenByDescending(o => o.CreatedAt)
+        var items = await Project(query.OrderByDescending(o => o.OfferDate).ThenByDescending(o => o.CreatedAt)
             .Skip(Math.Max(0, page) * pageSize).Take(pageSize))
             .ToListAsync(ct);
         return new PagedResult<OfferListItem>(items, total);
@@ -105,7 +105,7 @@ public class OfferService
     {
         // Loaded without tracking because it is read-only; every write method ends by calling
         // this, so callers get the saved state reread from the database.
-        var o = await qm.OfferLists.AsNoTracking()
+        var o = await _db.OfferLists.AsNoTracking()
             .Include(x => x.SalesOrder).ThenInclude(s => s.Customer)
             .Include(x => x.SalesOrderLine).ThenInclude(l => l.HydroTest!).ThenInclude(h => h.Instruments)
             .Include(x => x.Part)
@@ -114,19 +114,19 @@ public class OfferService
             .Include(x => x.Lines).ThenInclude(l => l.HeatEntry)
             .FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw AppException.NotFound("Offer list");
 
-        var cfg = await qn.GetEntityAsync(ct);
+        var cfg = await _settings.GetEntityAsync(ct);
         // Lists every row sharing this offer number, including cancelled ones and this one,
         // ordered by revision 0, 1, 2 and so on, which gives the correction history.
-        var revisions = await qm.OfferLists.AsNoTracking()
+        var revisions = await _db.OfferLists.AsNoTracking()
             .Where(x => x.OfferNo == o.OfferNo).OrderBy(x => x.Revision)
             .Select(x => new OfferRevisionDto(x.Id, x.Revision, x.Status, x.OfferDate, x.CancelReason, x.CancelledAt, x.CreatedAt))
             .ToListAsync(ct);
 
         // The template title and the creator's name are each looked up only when their id is set;
         // otherwise they stay null.
-        string? template = o.RemarkTemplateId is null ? null : await qm.RemarkTemplates.AsNoTracking()
+        string? template = o.RemarkTemplateId is null ? null : await _db.RemarkTemplates.AsNoTracking()
             .Where(t => t.Id == o.RemarkTemplateId).Select(t => t.Title).FirstOrDefaultAsync(ct);
-        string? by = o.CreatedBy is null ? null : await qm.Users.AsNoTracking()
+        string? by = o.CreatedBy is null ? null : await _db.Users.AsNoTracking()
             .Where(u => u.Id == o.CreatedBy).Select(u => u.FullName).FirstOrDefaultAsync(ct);
         // The ITP class and material grade come from the first line whose heat entry has a
         // non-blank value. Valve lines carry no heat entry, so for valves the grade falls back to
@@ -169,7 +169,7 @@ public class OfferService
         var today = DateOnly.FromDateTime(DateTime.Today);
         // Returns pending lines of Open offers, oldest offer first and then by offer number and
         // line, capped at 500 rows.
-        var rows = await qm.OfferListLines.AsNoTracking()
+        var rows = await _db.OfferListLines.AsNoTracking()
             .Where(l => l.Result == OfferLineResult.Pending && l.OfferList.Status == OfferStatus.Open)
             .OrderBy(l => l.OfferList.OfferDate).ThenBy(l => l.OfferList.OfferNo).ThenBy(l => l.SlNo)
             .Select(l => new
@@ -195,26 +195,26 @@ public class OfferService
     /// </summary>
     public async Task<OfferContextDto> ContextAsync(OfferType type, int lineId, int? partId, int? excludeOfferId, CancellationToken ct)
     {
-        var line = await qm.SalesOrderLines.AsNoTracking()
+        var line = await _db.SalesOrderLines.AsNoTracking()
             .Include(l => l.SalesOrder).ThenInclude(s => s.Customer)
             .Include(l => l.Bom!).ThenInclude(b => b.Items).ThenInclude(i => i.Part)
             .Include(l => l.HydroTest)
             .FirstOrDefaultAsync(l => l.Id == lineId, ct) ?? throw AppException.NotFound("Sales order line");
 
-        var cfg = await qn.GetEntityAsync(ct);
+        var cfg = await _settings.GetEntityAsync(ct);
         var warnings = new List<string>();
         var nextNo = excludeOfferId is null ? await NextNumberAsync(line, type, cfg, ct)
-            : await qm.OfferLists.Where(o => o.Id == excludeOfferId).Select(o => o.OfferNo).FirstAsync(ct);
+            : await _db.OfferLists.Where(o => o.Id == excludeOfferId).Select(o => o.OfferNo).FirstAsync(ct);
 
         if (type == OfferType.RawMaterial)
         {
             // Raw material is offered per part, so a part id is required on this path.
             if (partId is null) throw new AppException("Select the part offered.");
-            var part = await qm.Parts.AsNoTracking().Include(p => p.PrerequisitePart).FirstOrDefaultAsync(p => p.Id == partId, ct)
+            var part = await _db.Parts.AsNoTracking().Include(p => p.PrerequisitePart).FirstOrDefaultAsync(p => p.Id == partId, ct)
                 ?? throw AppException.NotFound("Part");
 
             // REAL heat numbers of this line for the part — never BOM placeholders.
-            var entries = await qm.HeatEntries.AsNoTracking().Include(h => h.Supplier).Include(h => h.SourceHeatEntry)
+            var entries = await _db.HeatEntries.AsNoTracking().Include(h => h.Supplier).Include(h => h.SourceHeatEntry)
                 .Where(h => h.SalesOrderLineId == lineId && h.PartId == partId).OrderBy(h => h.CreatedAt).ToListAsync(ct);
 
             // Keys already sitting on an Open offer (lets the UI block duplicates even
@@ -246,7 +246,7 @@ public class OfferService
         }
 
         // Valve FG
-        var valves = await qm.ValveFgEntries.AsNoTracking()
+        var valves = await _db.ValveFgEntries.AsNoTracking()
             .Include(v => v.BodyHeatEntry).Include(v => v.CoverHeatEntry).Include(v => v.StemHeatEntry).Include(v => v.PlugHeatEntry)
             .Where(v => v.SalesOrderLineId == lineId).OrderBy(v => v.ValveSerialNo).ToListAsync(ct);
 
@@ -260,7 +260,7 @@ public class OfferService
         if (line.HydroTest is null) warnings.Add("Hydro test requirement (pressures, durations, instruments) is not filled for this line yet.");
         if (valves.Count == 0) warnings.Add($"No Valve FG serial numbers are entered for line {line.SlNo}.");
 
-        var cs = valves.Select(v =>
+        var valveCandidates = valves.Select(v =>
         {
             var status = releasedV.Contains(v.Id) ? HeatStatus.NotStarted : v.Status;
             // The first failing check wins, in this order: already offered, body heat missing,
@@ -279,7 +279,7 @@ public class OfferService
         }).ToList();
 
         return new OfferContextDto(type, line.SalesOrderId, line.SalesOrder.SoNumber, line.SalesOrder.Customer?.Name ?? "", line.Id, line.SlNo, line.PoSlNo, line.Description,
-            null, "VALVE FG", nextNo, line.OrderQty, alreadyV, cs, warnings, null);
+            null, "VALVE FG", nextNo, line.OrderQty, alreadyV, valveCandidates, warnings, null);
     }
 
     /// <summary>
@@ -320,7 +320,7 @@ public class OfferService
     {
         var messages = new List<RmGap>();
         var bomItems = line.Bom?.Items.Where(i => i.RequiredForHydro && i.Part != null && i.Part.Category == PartCategory.RawMaterial).ToList();
-        var approved = await qm.HeatEntries.AsNoTracking().Where(h => h.SalesOrderLineId == line.Id && h.Status == HeatStatus.Completed)
+        var approved = await _db.HeatEntries.AsNoTracking().Where(h => h.SalesOrderLineId == line.Id && h.Status == HeatStatus.Completed)
             .GroupBy(h => h.PartId).Select(g => new { PartId = g.Key, Qty = g.Sum(h => h.Qty) }).ToDictionaryAsync(x => x.PartId, x => x.Qty, ct);
         // Without such BOM items, the only check is that at least one raw material entry of the
         // line is approved.
@@ -349,7 +349,7 @@ public class OfferService
     {
         // Counts offers in every status except Cancelled, so a key on a Closed offer still blocks.
         // Lines of the excluded offer are left out.
-        var rows = await qm.OfferListLines.AsNoTracking()
+        var rows = await _db.OfferListLines.AsNoTracking()
             .Where(l => l.OfferList.SalesOrderLineId == lineId && l.OfferList.PartId == partId && l.OfferList.Status != OfferStatus.Cancelled
                         && l.OfferListId != (excludeOfferId ?? 0))
             .Select(l => new { l.HeatNo, l.MpiNo })
@@ -362,7 +362,7 @@ public class OfferService
     {
         // With no offer being edited, nothing is released.
         if (offerId is null) return [];
-        var ids = await qm.OfferListLines.AsNoTracking().Where(l => l.OfferListId == offerId)
+        var ids = await _db.OfferListLines.AsNoTracking().Where(l => l.OfferListId == offerId)
             .Select(l => valves ? l.ValveFgEntryId : l.HeatEntryId).ToListAsync(ct);
         // Lines without the requested link (heat or valve) are dropped.
         return ids.Where(i => i.HasValue).Select(i => i!.Value).ToHashSet();
@@ -382,7 +382,7 @@ public class OfferService
     {
         // Cancelled offers keep their sequence, so sequences 1, 2 and a cancelled 3 lead to 4. The
         // count is kept separately for each line and type, and the first offer gets 1.
-        var last = await qm.OfferLists.Where(o => o.SalesOrderLineId == lineId && (int)o.Type == (int)type)
+        var last = await _db.OfferLists.Where(o => o.SalesOrderLineId == lineId && o.Type == type)
             .MaxAsync(o => (int?)o.SequenceNo, ct);
         return (last ?? 0) + 1;
     }
@@ -396,9 +396,9 @@ public class OfferService
     {
         // BuildAsync and the save run inside one transaction. If BuildAsync throws, the
         // transaction is disposed without committing and nothing is written.
-        await using var tx = await qm.Database.BeginTransactionAsync(ct);
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         var offer = await BuildAsync(r.Type, r.SalesOrderLineId, r.PartId, r.OfferDate, r.EntryIds, r.WithAnnexure, r.RemarkTemplateId, r.RemarksText, r.QualityEngineerId, r.TpiMemberId, null, ct);
-        await qm.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return await GetAsync(offer.Id, ct);
     }
@@ -407,18 +407,18 @@ public class OfferService
     {
         // The reason is checked before anything is loaded.
         if (string.IsNullOrWhiteSpace(r.Reason)) throw new AppException("Enter the reason for the correction.");
-        await using var tx = await qm.Database.BeginTransactionAsync(ct);
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         var old = await LoadForChangeAsync(id, ct);
         // Release the old selection and cancel it BEFORE building, so the same HT number check passes
         // and every open check that filters by status already ignores this offer.
         CancelInternal(old, "Corrected: " + r.Reason.Trim());
         // This flush matters because BuildAsync's untracked queries read statuses from the
         // database. The uncommitted transaction still rolls it back if the build fails.
-        await qm.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         // Type, line and part come from the old offer, so a correction cannot change them. Passing
         // old makes the new row reuse its number and sequence with Revision + 1.
         var offer = await BuildAsync(old.Type, old.SalesOrderLineId, old.PartId, r.OfferDate, r.EntryIds, r.WithAnnexure, r.RemarkTemplateId, r.RemarksText, r.QualityEngineerId, r.TpiMemberId, old, ct);
-        await qm.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return await GetAsync(offer.Id, ct);
     }
@@ -430,7 +430,7 @@ public class OfferService
         if (string.IsNullOrWhiteSpace(r.Reason)) throw new AppException("Enter the reason for cancelling.");
         var offer = await LoadForChangeAsync(id, ct);
         CancelInternal(offer, r.Reason.Trim());
-        await qm.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return await GetAsync(id, ct);
     }
 
@@ -442,7 +442,7 @@ public class OfferService
     {
         // Heat and valve entries are loaded with tracking so that the status resets done in
         // CancelInternal are saved.
-        var offer = await qm.OfferLists.Include(o => o.Lines).ThenInclude(l => l.HeatEntry).Include(o => o.Lines).ThenInclude(l => l.ValveFgEntry)
+        var offer = await _db.OfferLists.Include(o => o.Lines).ThenInclude(l => l.HeatEntry).Include(o => o.Lines).ThenInclude(l => l.ValveFgEntry)
                         .FirstOrDefaultAsync(o => o.Id == id, ct) ?? throw AppException.NotFound("Offer list");
         if (offer.Status == OfferStatus.Cancelled) throw AppException.Conflict("This offer list is already cancelled.");
         // Results must first be set back to Pending through RecordResultsAsync.
@@ -481,21 +481,21 @@ public class OfferService
         // The quality engineer is mandatory and must exist, while the TPI member is optional but
         // must exist if given.
         if (qaId is null) throw new AppException("Select the FCD quality engineer.");
-        if (!await qm.QualityEngineers.AnyAsync(q => q.Id == qaId, ct)) throw AppException.NotFound("Quality engineer");
-        if (tpiId is not null && !await qm.TpiMembers.AnyAsync(t => t.Id == tpiId, ct)) throw AppException.NotFound("TPI member");
+        if (!await _db.QualityEngineers.AnyAsync(q => q.Id == qaId, ct)) throw AppException.NotFound("Quality engineer");
+        if (tpiId is not null && !await _db.TpiMembers.AnyAsync(t => t.Id == tpiId, ct)) throw AppException.NotFound("TPI member");
 
-        var line = await qm.SalesOrderLines.Include(l => l.SalesOrder).Include(l => l.Bom!).ThenInclude(b => b.Items).ThenInclude(i => i.Part)
+        var line = await _db.SalesOrderLines.Include(l => l.SalesOrder).Include(l => l.Bom!).ThenInclude(b => b.Items).ThenInclude(i => i.Part)
                       .FirstOrDefaultAsync(l => l.Id == lineId, ct) ?? throw AppException.NotFound("Sales order line");
         // A closed sales order refuses new offers and corrections alike.
         if (line.SalesOrder.Status == SalesOrderStatus.Closed) throw AppException.Conflict("This sales order is closed.");
 
-        var cfg = await qn.GetEntityAsync(ct);
+        var cfg = await _settings.GetEntityAsync(ct);
         // The stored text always shadows the templates: once selected, it can still be edited.
         if (remarkTemplateId is not null && string.IsNullOrWhiteSpace(remarksText))
         {
             // The template is copied only when no text was typed; the stored text is the title, a
             // newline, then the template lines.
-            remarksText = await qm.RemarkTemplates.Where(t => t.Id == remarkTemplateId).Select(t => t.Title + "\n" + t.Lines).FirstOrDefaultAsync(ct);
+            remarksText = await _db.RemarkTemplates.Where(t => t.Id == remarkTemplateId).Select(t => t.Title + "\n" + t.Lines).FirstOrDefaultAsync(ct);
         }
         // A correction keeps the old sequence and number. A new offer takes MAX+1 for this line
         // and type, computed now and not taken from the preview.
@@ -516,14 +516,14 @@ public class OfferService
         if (type == OfferType.RawMaterial)
         {
             if (partId is null) throw new AppException("Select the part offered.");
-            var part = await qm.Parts.Include(p => p.PrerequisitePart).FirstOrDefaultAsync(p => p.Id == partId, ct)
+            var part = await _db.Parts.Include(p => p.PrerequisitePart).FirstOrDefaultAsync(p => p.Id == partId, ct)
                 ?? throw AppException.NotFound("Part");
             // Non-raw-material parts cannot be offered on this path; finished valves go through
             // the valve branch.
             if (part.Category != PartCategory.RawMaterial) throw new AppException("Finished valves are offered through the Hydro offer list.");
             offer.PartId = part.Id;
 
-            var entries = await qm.HeatEntries.Include(h => h.Supplier).Include(h => h.SourceHeatEntry)
+            var entries = await _db.HeatEntries.Include(h => h.Supplier).Include(h => h.SourceHeatEntry)
                 .Where(h => ids.Contains(h.Id)).ToListAsync(ct);
             if (entries.Count != ids.Count) throw AppException.NotFound("One of the heat numbers");
 
@@ -545,7 +545,7 @@ public class OfferService
             if (errors.Count > 0) throw AppException.Conflict(string.Join("\n", errors), "offer_blocked");
 
             var required = HeatEntryService.RequiredQty(line, part.Id);
-            var sameLine = await qm.HeatEntries.AsNoTracking().Where(h => h.SalesOrderLineId == line.Id && h.PartId == part.Id).ToListAsync(ct);
+            var sameLine = await _db.HeatEntries.AsNoTracking().Where(h => h.SalesOrderLineId == line.Id && h.PartId == part.Id).ToListAsync(ct);
             offer.OrderQty = required;
             // For example, required 10, other entries already Offered or Completed totalling 4,
             // and a selection of 3 give AlreadyOffered 4, Offering 3 and Pending 3. Pending never
@@ -570,7 +570,7 @@ public class OfferService
         }
         else
         {
-            var valves = await qm.ValveFgEntries.Include(v => v.BodyHeatEntry).Include(v => v.CoverHeatEntry).Include(v => v.StemHeatEntry).Include(v => v.PlugHeatEntry)
+            var valves = await _db.ValveFgEntries.Include(v => v.BodyHeatEntry).Include(v => v.CoverHeatEntry).Include(v => v.StemHeatEntry).Include(v => v.PlugHeatEntry)
                 .Where(v => ids.Contains(v.Id)).ToListAsync(ct);
             if (valves.Count != ids.Count) throw AppException.NotFound("One of the valves");
 
@@ -589,7 +589,7 @@ public class OfferService
 
             // Counts other valves of the line that are Offered or Completed, excluding the current
             // selection.
-            var valvesAlreadyOffered = (await qm.ValveFgEntries.AsNoTracking().Where(v => v.SalesOrderLineId == line.Id).ToListAsync(ct))
+            var valvesAlreadyOffered = (await _db.ValveFgEntries.AsNoTracking().Where(v => v.SalesOrderLineId == line.Id).ToListAsync(ct))
                 .Where(v => v.Status is HeatStatus.Offered or HeatStatus.Completed && !ids.Contains(v.Id)).Sum(v => v.Qty);
             var offering = valves.Sum(v => v.Qty);
             // The raw-material check counts the valves being offered as well, and any shortage
@@ -621,7 +621,7 @@ public class OfferService
         }
 
         // The offer is only added to the context; the caller saves and commits it.
-        qm.OfferLists.Add(offer);
+        _db.OfferLists.Add(offer);
         return offer;
     }
 
@@ -630,7 +630,7 @@ public class OfferService
     public async Task<OfferDto> RecordResultsAsync(int id, RecordResultsRequest r, CancellationToken ct)
     {
         // Results can be recorded on Open or Closed offers but not on cancelled ones.
-        var offer = await qm.OfferLists.Include(o => o.Lines).ThenInclude(l => l.HeatEntry).Include(o => o.Lines).ThenInclude(l => l.ValveFgEntry)
+        var offer = await _db.OfferLists.Include(o => o.Lines).ThenInclude(l => l.HeatEntry).Include(o => o.Lines).ThenInclude(l => l.ValveFgEntry)
                         .FirstOrDefaultAsync(o => o.Id == id, ct) ?? throw AppException.NotFound("Offer list");
         if (offer.Status == OfferStatus.Cancelled) throw AppException.Conflict("This offer list is cancelled.");
         var today = DateOnly.FromDateTime(DateTime.Today);
@@ -648,12 +648,12 @@ public class OfferService
             // already used in the next stage — otherwise the entry would flip back to Offered
             // underneath a later offer. Reject that instead of leaving a broken "approved" link.
             if (item.Result == OfferLineResult.Pending && line.Result != OfferLineResult.Pending
-                && line.HeatEntryId is int srcId && line.Result == OfferLineResult.Approved)
+                && line.HeatEntryId is not null && line.Result == OfferLineResult.Approved)
             {
                 // A heat counts as used when another heat entry sourced from it, or a valve
                 // referencing it as body, cover, stem or plug, has left NotStarted.
-                var used = await qm.HeatEntries.AnyAsync(h => h.SourceHeatEntryId == line.HeatEntryId && h.Status != HeatStatus.NotStarted, ct)
-                           || await qm.ValveFgEntries.AnyAsync(v => v.Status != HeatStatus.NotStarted && (v.BodyHeatEntryId == line.HeatEntryId || v.CoverHeatEntryId == line.HeatEntryId || v.StemHeatEntryId == line.HeatEntryId || v.PlugHeatEntryId == line.HeatEntryId), ct);
+                var used = await _db.HeatEntries.AnyAsync(h => h.SourceHeatEntryId == line.HeatEntryId && h.Status != HeatStatus.NotStarted, ct)
+                           || await _db.ValveFgEntries.AnyAsync(v => v.Status != HeatStatus.NotStarted && (v.BodyHeatEntryId == line.HeatEntryId || v.CoverHeatEntryId == line.HeatEntryId || v.StemHeatEntryId == line.HeatEntryId || v.PlugHeatEntryId == line.HeatEntryId), ct);
                 if (used) throw AppException.Conflict($"Heat {line.HeatNo} is already used in the next stage, so its approval cannot be undone.");
             }
 
@@ -671,17 +671,17 @@ public class OfferService
         // Header status stays Open until EVERY line is decided, then becomes Closed.
         offer.Status = offer.Lines.All(l => l.Result != OfferLineResult.Pending) ? OfferStatus.Closed : OfferStatus.Open;
         // Line results, entry statuses and the header status are written in one SaveChanges.
-        await qm.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return await GetAsync(id, ct);
     }
 
     public async Task<OfferDto> PrintAsync(int id, CancellationToken ct)
     {
-        var offer = await qm.OfferLists.FirstOrDefaultAsync(o => o.Id == id, ct) ?? throw AppException.NotFound("Offer list");
+        var offer = await _db.OfferLists.FirstOrDefaultAsync(o => o.Id == id, ct) ?? throw AppException.NotFound("Offer list");
         // Each call increments the count, and the print time is stored in UTC.
         offer.PrintCount++;
         offer.LastPrintedAt = DateTime.UtcNow;
-        await qm.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return await GetAsync(id, ct);
     }
 }
