@@ -87,9 +87,8 @@ public class BomService(AppDbContext db)
         }
         else
         {
-            var existing = await db.Boms.Include(b => b.Items).FirstOrDefaultAsync(b => b.Id == id, ct)
+            bom = await db.Boms.Include(b => b.Items).FirstOrDefaultAsync(b => b.Id == id, ct)
                 ?? throw AppException.NotFound("BOM");
-            bom = existing;
             // Old items are deleted and rebuilt from the request, so item ids change on every
             // save.
             db.BomItems.RemoveRange(bom.Items);
@@ -146,7 +145,7 @@ public class BomService(AppDbContext db)
 
     /// <summary>
     /// Items are returned in SortOrder. An item without a loaded part gets an empty name and code
-    /// and the Body category.
+    /// and the RawMaterial category.
     /// </summary>
     private static BomDto ToDto(Bom b, int usage) => new(
         b.Id, b.Code, b.Name, b.ValveType, b.Description, b.IsDefault, b.IsActive, usage,

@@ -1,10 +1,10 @@
 /*
  * Builds one dashboard snapshot by running a series of awaited queries on a single database
  * context: headline counts, grouped chart data and short top lists. The queries run one after
- * another because an EF Core context does not allow overlapping operations. Monthly quote counts
+ * another because an EF Core context does not allow overlapping operations. Monthly offer counts
  * and per-part quantities come back grouped from the database and are pivoted in memory into fixed
  * chart shapes. SalesOrderService supplies progress percentages for the newest open orders, and
- * OfferService supplies the recent-quote projection and the pending results, so the final DTO
+ * OfferService supplies the recent-offer projection and the pending results, so the final DTO
  * combines both.
  */
 using Talvetix.Application.DTOs;
@@ -48,7 +48,7 @@ public class DashboardService(AppDbContext db, SalesOrderService salesOrders, Of
             .Select(g => new { g.Key, C = g.Count() })
             .ToDictionaryAsync(x => x.Key, x => x.C, ct);
 
-        // Counts only lines still marked pending on quotes that have been sent.
+        // Counts only lines still marked pending on offers that are still open.
         var pendLines = await db.OfferListLines
             .CountAsync(l => l.Result == OfferLineResult.Pending && l.OfferList.Status == OfferStatus.Open, ct);
 

@@ -212,7 +212,7 @@ public class DataSheetService
         upload.SalesOrdersUpdated = updated;
         // The stored text is the messages joined by newlines and passed through Truncate(3900);
         // the returned result still carries the full list.
-        upload.Messages = messages.Count == 0 ? null : (string?)string.Join("\n", messages).Truncate(3900);
+        upload.Messages = messages.Count == 0 ? null : string.Join("\n", messages).Truncate(3900);
         await _db.SaveChangesAsync(ct);
 
         await tx.CommitAsync(ct);

@@ -7,7 +7,6 @@
  * next-stage rows in bulk, DeleteAsync refuses rows still referenced elsewhere, and each write
  * finishes with a single SaveChangesAsync.
  */
-using Talvetix.Application;
 using Talvetix.Application.Abstractions;
 using Talvetix.Application.DTOs;
 using Talvetix.Domain;
@@ -25,7 +24,7 @@ namespace Talvetix.Infrastructure.Services;
 /// A heat number belongs to one SO item, which covers all valves in the lot. Re-entering the
 /// same line + part + heat number adds the quantity to that row instead of creating a duplicate.
 ///
-/// Heat numbers flow in stages: the rows created at data entry are the RM-entity stage
+/// Heat numbers flow in stages: the rows created at data entry are the raw-material stage
 /// (<see cref="HeatEntry.PartId"/> = the part the BOM consumes). Later stages carry
 /// <see cref="HeatEntry.SourceHeatEntryId"/> to their parent. The "Move" screen (SaveAsync with
 /// <c>SourceHeatEntryId</c>) copies the source row one stage on; rejected rows never move on.
@@ -163,7 +162,7 @@ public class HeatEntryService
         var lineIds = order.Lines.Select(l => l.Id).ToList();
         var partIds = new List<int> { partId };
         // The prerequisite stage's rows are fetched in the same query, so one round trip serves
-        // both Entries and PreviousStageEntries.
+        // both Entries and SourceEntries.
         if (part.PrerequisitePartId is { } preId) partIds.Add(preId);
         // Rows are ordered oldest first, so each line's lists appear in entry order.
         var entries = await Query()
@@ -313,7 +312,7 @@ public class HeatEntryService
         // same heat number within the same sales order. An edited row without an entry date keeps
         // its own financial year, so the check runs against that year.
         var fy = r.EntryDate is null && existing is not null ? existing.FinancialYear
-            : Talvetix.Application.Abstractions.FinancialYear.Of(r.EntryDate ?? DateOnly.FromDateTime(DateTime.Today), settings.FyStartMonth);
+            : FinancialYear.Of(r.EntryDate ?? DateOnly.FromDateTime(DateTime.Today), settings.FyStartMonth);
         // A clash is another row of the same part, MPI and financial year that has a different
         // heat or belongs to another sales order. For example, MPI M1 on heat H1 in an order may
         // be entered again with H1 in that order, but entering it with H2 fails with
@@ -407,8 +406,8 @@ public class HeatEntryService
         await _db.SaveChangesAsync(ct);
         // The row is re-read after saving, so a new row's generated id and its navigation
         // properties are available.
-        var dto = await Query().FirstAsync(h => h.Id == entry.Id, ct);
-        return new SaveHeatEntryResult(ToDto(dto));
+        var saved = await Query().FirstAsync(h => h.Id == entry.Id, ct);
+        return new SaveHeatEntryResult(ToDto(saved));
     }
 
     /// <summary>
@@ -474,7 +473,7 @@ public class HeatEntryService
             .ToListAsync(ct);
 
         // Counts the copies created, and becomes the method's return value.
-        var esiCopied = 0;
+        var copied = 0;
         foreach (var s in sources)
         {
             // Sources were filtered to these lines, so a matching line is always found.
@@ -518,12 +517,12 @@ public class HeatEntryService
             // Adding the copy to the list makes later sources on the same line see the reduced BOM
             // balance.
             existing.Add(copy);
-            esiCopied++;
+            copied++;
         }
 
         // All copies are saved together, so none are written if the save fails.
         await _db.SaveChangesAsync(ct);
-        return esiCopied;
+        return copied;
     }
 
     /// <summary>

@@ -81,7 +81,7 @@ public class SimpleMasterService<T> where T : MasterEntity, new()
     {
         // Loads the whole table, then filters, searches and sorts in memory, since the predicates
         // use reflection.
-        IEnumerable<T> q = (await _db.Set<T>().AsNoTracking().ToListAsync(ct)).AsEnumerable();
+        IEnumerable<T> q = await _db.Set<T>().AsNoTracking().ToListAsync(ct);
         if (!includeInactive) q = q.Where(x => x.IsActive);
         if (!string.IsNullOrWhiteSpace(search))
         {

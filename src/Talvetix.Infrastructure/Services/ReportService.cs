@@ -3,7 +3,7 @@
  * part progress, finished valves and the offer register. Each method filters a root set (sales
  * order lines, heat entries, valve FG entries or offer lists), caps it with Take, and projects in
  * the database. It then groups and shapes the result in memory into DTOs. Heat details and valve
- * FG run a second query over offer list lines for the ids just loaded, skip archived offers, and
+ * FG run a second query over offer list lines for the ids just loaded, skip cancelled offers, and
  * join them in memory. The methods share only the injected context and need no call order.
  */
 using Microsoft.EntityFrameworkCore;
@@ -38,7 +38,7 @@ public class ReportService
             .Select(p => new ReportPart(p.Id, p.Name, p.ShortName, p.RequiresMpi))
             .ToListAsync(ct);
 
-        var lines = _db.SalesOrderLines.AsNoTracking().AsQueryable();
+        var lines = _db.SalesOrderLines.AsNoTracking();
         if (salesOrderId.HasValue) lines = lines.Where(l => l.SalesOrderId == salesOrderId.Value);
         if (customerId.HasValue) lines = lines.Where(l => l.SalesOrder!.CustomerId == customerId.Value);
         // The cap is applied after ordering, so once it bites, the lines of the oldest sales
@@ -51,11 +51,11 @@ public class ReportService
 
         // Ordering by CreatedAt makes each part's heats oldest first, which the Skip(n) below
         // relies on to put the nth heat on the nth row.
-        var heats = (await _db.HeatEntries.AsNoTracking()
+        var heats = await _db.HeatEntries.AsNoTracking()
             .Where(h => lineIds.Contains(h.SalesOrderLineId))
             .OrderBy(h => h.CreatedAt)
             .Select(h => new { h.SalesOrderLineId, h.PartId, h.HeatNo, h.MpiNo, h.Status, h.ProcessDate })
-            .ToListAsync(ct));
+            .ToListAsync(ct);
 
         var rows = new List<RmoStatusRow>();
         foreach (var l in lineRows)
@@ -86,13 +86,13 @@ public class ReportService
 
     /// <summary>
     /// Filters heat entries and loads at most 5000. It merges entries that share SO, line, part,
-    /// heat, MPI and status into one row, and attaches the non-archived offer numbers that used any
+    /// heat, MPI and status into one row, and attaches the non-cancelled offer numbers that used any
     /// of them.
     /// </summary>
     public async Task<List<HeatDetailRow>> HeatDetailAsync(int? salesOrderId, int? partId, HeatStatus? status,
         string? search, CancellationToken ct = default)
     {
-        var q = _db.HeatEntries.AsNoTracking().AsQueryable();
+        var q = _db.HeatEntries.AsNoTracking();
         if (salesOrderId.HasValue) q = q.Where(h => h.SalesOrderLine!.SalesOrderId == salesOrderId.Value);
         if (partId.HasValue) q = q.Where(h => h.PartId == partId.Value);
         if (status.HasValue) q = q.Where(h => h.Status == status.Value);
@@ -122,10 +122,10 @@ public class ReportService
             h.ProcessDate,
         }).ToListAsync(ct);
 
-        // Which subordering (MPI) offers each heat got pulled onto — headline offers only.
+        // The offers each heat was put on — cancelled offers left out.
         var ids = raw.Select(r => r.Id).ToList();
         // Only lines with a HeatEntryId among the loaded heats count, and lines whose offer is
-        // archived are excluded.
+        // cancelled are excluded.
         var offers = await _db.OfferListLines.AsNoTracking()
             .Where(l => l.HeatEntryId != null && ids.Contains(l.HeatEntryId.Value) && l.OfferList!.Status != OfferStatus.Cancelled)
             .Select(l => new { HeatId = l.HeatEntryId!.Value, l.OfferList!.OfferNo })
@@ -158,7 +158,7 @@ public class ReportService
     /// </summary>
     public async Task<List<PartSummaryRow>> PartSummaryAsync(int? salesOrderId, CancellationToken ct = default)
     {
-        var lines = _db.SalesOrderLines.AsNoTracking().AsQueryable();
+        var lines = _db.SalesOrderLines.AsNoTracking();
         if (salesOrderId.HasValue) lines = lines.Where(l => l.SalesOrderId == salesOrderId.Value);
 
         // Pull each line with its BOM so the plan per part is priced from the part list
@@ -185,9 +185,9 @@ public class ReportService
             .Where(h => lineIds.Contains(h.SalesOrderLineId))
             .Select(h => new { h.SalesOrderLineId, h.PartId, h.Status, h.Qty }).ToListAsync(ct);
 
-        // One row per SO NUMBER. Revisions and combined archives carry the same number, so
-        // both the per-part plan and the progress are summed across every line under it,
-        // and manufactured / offered / fulfilled / balance read as the whole customer order.
+        // One row per SO NUMBER. Both the per-part plan and the progress are summed across every
+        // line under it, so completed / in process / not started / rejected read as the whole
+        // customer order.
         var rows = new List<PartSummaryRow>();
         // Groups are ordered by SO number as text, descending.
         foreach (var grp in lineRows.GroupBy(l => l.SoNumber).OrderByDescending(g => g.Key))
@@ -209,24 +209,24 @@ public class ReportService
                 // Sums Qty for one status over this part's heats in the group.
                 decimal Sum(HeatStatus s) => mine.Where(e => e.Status == s).Sum(e => e.Qty);
 
-                var manf = Sum(HeatStatus.Completed);
-                var off = Sum(HeatStatus.Offered);
-                var fulfilled = Sum(HeatStatus.NotStarted);
-                var balance = Sum(HeatStatus.Rejected);
+                var completed = Sum(HeatStatus.Completed);
+                var inProcess = Sum(HeatStatus.Offered);
+                var notStarted = Sum(HeatStatus.NotStarted);
+                var rejected = Sum(HeatStatus.Rejected);
                 // The last value subtracts every recorded heat quantity, whatever its status, and
                 // is floored at zero. For example, plan 20 with 12 recorded gives 8, and plan 20
                 // with 25 recorded gives 0.
-                rows.Add(new PartSummaryRow(grp.Key, p.Id, p.Name, req, manf, off, fulfilled, balance,
+                rows.Add(new PartSummaryRow(grp.Key, p.Id, p.Name, req, completed, inProcess, notStarted, rejected,
                     // What the order still asks for once everything recorded against it is
-                    // set aside — so a customer order drawn on by Not-For-Us / I.TP / Reject
-                    // heat doesn't read as fully covered and hide the gap.
+                    // set aside — so a customer order drawn on by rejected heats doesn't read as
+                    // fully covered and hide the gap.
                     Math.Max(0, req - mine.Sum(e => e.Qty))));
             }
         }
         return rows;
     }
 
-    /// <summary>Valve FG entries, flat (one row per serialised unit), filterable. Carries the subordering (MPI) each valve was last pulled onto, derived from the offer lines — blank when no MPI has gone out yet.</summary>
+    /// <summary>Valve FG entries, flat (one row per serialised unit), filterable. Carries the offer each valve was last put on, derived from the offer lines — blank when it has not been offered yet.</summary>
     public async Task<List<ValveFgDto>> ValveFgAsync(int? salesOrderId, HeatStatus? status, CancellationToken ct = default)
     {
         // Full entities with the line, the order and the four heat entries are loaded, since
@@ -243,7 +243,7 @@ public class ReportService
         // that order.
         var items = await q.OrderBy(v => v.SalesOrderLine!.SalesOrder!.SoNumber).ThenBy(v => v.SalesOrderLine!.SlNo).ThenBy(v => v.ValveSerialNo).Take(5000).ToListAsync(ct);
 
-        // Each FG entry's offer pull, headline offers only — same rule as Heat Details; read in line order, so the last pull is kept.
+        // Each FG entry's offers, cancelled ones left out — same rule as Heat Details; read in line order, so the last one is kept.
         var ids = items.Select(v => v.Id).ToList();
         // Keyed by FG entry id, so each valve gets at most one offer.
         var offers = (await _db.OfferListLines.AsNoTracking()
@@ -255,7 +255,7 @@ public class ReportService
 
         return items.Select(v =>
         {
-            // A valve with no non-archived offer line yields null, and ToDto receives null for
+            // A valve with no non-cancelled offer line yields null, and ToDto receives null for
             // both offer number and offer id.
             var offer = offers.GetValueOrDefault(v.Id);
             return ValveFgService.ToDto(v, offer?.OfferNo, offer?.OfferListId);
@@ -264,13 +264,12 @@ public class ReportService
 
     /// <summary>
     /// Offer register: every offer issued, newest first. Offering quantity is as stored on
-    /// the offer; Approved / Rejected / Pending count how the TPI recorded each line
-    /// (Not For Us counts as neither).
+    /// the offer; Approved / Rejected / Pending count how the TPI recorded each line.
     /// </summary>
     public async Task<List<OfferRegisterRow>> OfferRegisterAsync(DateOnly? from, DateOnly? to, OfferType? type, OfferStatus? status, int? salesOrderId, CancellationToken ct = default)
     {
         // Every filter is optional and they combine with AND.
-        var q = _db.OfferLists.AsNoTracking().AsQueryable();
+        var q = _db.OfferLists.AsNoTracking();
         // Both date bounds are inclusive.
         if (from.HasValue) q = q.Where(o => o.OfferDate >= from.Value);
         if (to.HasValue) q = q.Where(o => o.OfferDate <= to.Value);

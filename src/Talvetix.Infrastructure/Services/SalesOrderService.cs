@@ -20,7 +20,7 @@ public class SalesOrderService(AppDbContext db)
     public async Task<PagedResult<SalesOrderListItem>> ListAsync(string? search, SalesOrderStatus? status, int? customerId,
         int page, int pageSize, CancellationToken ct)
     {
-        var q = db.SalesOrders.AsNoTracking().AsQueryable();
+        var q = db.SalesOrders.AsNoTracking();
         if (!string.IsNullOrWhiteSpace(search))
         {
             // The term produced by Like.Term is matched against lowercased order number, customer
@@ -45,7 +45,7 @@ public class SalesOrderService(AppDbContext db)
         pageSize = Math.Clamp(pageSize, 1, 200);
         // Newest orders come first. TotalQty casts to a nullable type so an order with no lines
         // sums to 0 instead of failing. Offers counts every offer list for the order except
-        // superseded ones.
+        // cancelled ones.
         var rows = await q.OrderByDescending(x => x.CreatedAt)
             .Skip(Math.Max(0, page) * pageSize).Take(pageSize)
             .Select(x => new
@@ -57,7 +57,7 @@ public class SalesOrderService(AppDbContext db)
                 Offers = db.OfferLists.Count(o => o.SalesOrderId == x.Id && o.Status != OfferStatus.Cancelled),
             }).ToListAsync(ct);
 
-        // Progress per sales order: issued heat-number qty against ordered part qty.
+        // Progress per sales order: approved heat-number qty against ordered part qty.
         var progress = await ProgressPctAsync(rows.Select(r => r.Id).ToList(), ct);
         // An order with no lines has no entry in the progress map, so it shows 0.
         var items = rows.Select(r => new SalesOrderListItem(r.Id, r.SoNumber, r.CustomerName, r.CustomerPoNo, r.DocDate, r.ProjectTitle,
@@ -65,7 +65,7 @@ public class SalesOrderService(AppDbContext db)
         return new PagedResult<SalesOrderListItem>(items, total);
     }
 
-    /// <summary>Progress (0-100) for the given sales orders: issued heat-number qty against the ordered
+    /// <summary>Progress (0-100) for the given sales orders: approved heat-number qty against the ordered
     /// part qty (order qty × the total qty per valve of the line's BOM), capped per line. An order
     /// with no BOM quantity reports 0.</summary>
     public async Task<Dictionary<int, int>> ProgressPctAsync(List<int> salesOrderIds, CancellationToken ct)
@@ -78,7 +78,7 @@ public class SalesOrderService(AppDbContext db)
             .ToListAsync(ct);
         var lineIds = lines.Select(l => l.Id).ToList();
 
-        // Only heat entries with Issued status count toward progress, and their quantities are
+        // Only heat entries with Completed status count toward progress, and their quantities are
         // summed per line.
         var done = await db.HeatEntries.AsNoTracking()
             .Where(h => lineIds.Contains(h.SalesOrderLineId) && h.Status == HeatStatus.Completed)
@@ -90,9 +90,9 @@ public class SalesOrderService(AppDbContext db)
             .ToDictionary(g => g.Key, g =>
             {
                 var total = g.Sum(l => l.OrderQty * l.BomQty);
-                // The cap is applied per line, so extra issued quantity on one line cannot make up
-                // for a shortfall on another. Example: line A is 10 × 3 = 30 with 35 issued, which
-                // counts as 30. Line B is 5 × 2 = 10 with 4 issued. That gives 34 of 40, which
+                // The cap is applied per line, so extra approved quantity on one line cannot make up
+                // for a shortfall on another. Example: line A is 10 × 3 = 30 with 35 approved, which
+                // counts as 30. Line B is 5 × 2 = 10 with 4 approved. That gives 34 of 40, which
                 // rounds to 85.
                 var doneTotal = g.Sum(l => Math.Min(done.GetValueOrDefault(l.Id), l.OrderQty * l.BomQty));
                 // When the ordered total is zero or less the result is 0, which avoids dividing by
@@ -255,7 +255,7 @@ public class SalesOrderService(AppDbContext db)
         var so = await db.SalesOrders.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id, ct)
                  ?? throw AppException.NotFound("Sales order");
         var lineIds = so.Lines.Select(l => l.Id).ToList();
-        // Offer lists of any status block deletion, including superseded ones that ListAsync does
+        // Offer lists of any status block deletion, including cancelled ones that ListAsync does
         // not count. The "in_use" code goes with the Conflict.
         if (await db.HeatEntries.AnyAsync(h => lineIds.Contains(h.SalesOrderLineId), ct)
             || await db.ValveFgEntries.AnyAsync(h => lineIds.Contains(h.SalesOrderLineId), ct)
@@ -280,7 +280,7 @@ public class SalesOrderService(AppDbContext db)
             }).ToListAsync(ct);
         var lineIds = lines.Select(l => l.Id).ToList();
 
-        // Only parts in the Bom category are reported, in SortOrder. Heat entries for parts
+        // Only parts in the RawMaterial category are reported, in SortOrder. Heat entries for parts
         // outside this category never show up.
         var parts = await db.Parts.AsNoTracking()
             .Where(p => p.Category == PartCategory.RawMaterial).OrderBy(p => p.SortOrder).ToListAsync(ct);
@@ -295,19 +295,19 @@ public class SalesOrderService(AppDbContext db)
         foreach (var p in parts)
         {
             // Ordered qty = order qty × the BOM's qty-per-valve of this part, on the line's BOM.
-            var order = lines.Sum(l => l.Items == null ? 0m
+            var ordered = lines.Sum(l => l.Items == null ? 0m
                 : l.Items.Where(i => i.PartId == p.Id).Sum(i => i.QtyPerValve * l.OrderQty));
-            var by = heat.Where(e => e.PartId == p.Id).ToList();
-            if (order == 0 && by.Count == 0) continue;   // part not in any BOM and nothing received yet
+            var entries = heat.Where(e => e.PartId == p.Id).ToList();
+            if (ordered == 0 && entries.Count == 0) continue;   // part not in any BOM and nothing received yet
 
-            // The total adds up every entry for the part. The four status sums add up only
-            // Pending, Hydrotested, Issued and Rework.
-            result.Add(new PartProgressDto(p.Id, p.Name, p.ShortName, order,
-                by.Sum(e => e.Qty),
-                by.Where(e => e.Status == HeatStatus.NotStarted).Sum(e => e.Qty),
-                by.Where(e => e.Status == HeatStatus.Offered).Sum(e => e.Qty),
-                by.Where(e => e.Status == HeatStatus.Completed).Sum(e => e.Qty),
-                by.Where(e => e.Status == HeatStatus.Rejected).Sum(e => e.Qty)));
+            // The total adds up every entry for the part, and the four status sums split it by
+            // status.
+            result.Add(new PartProgressDto(p.Id, p.Name, p.ShortName, ordered,
+                entries.Sum(e => e.Qty),
+                entries.Where(e => e.Status == HeatStatus.NotStarted).Sum(e => e.Qty),
+                entries.Where(e => e.Status == HeatStatus.Offered).Sum(e => e.Qty),
+                entries.Where(e => e.Status == HeatStatus.Completed).Sum(e => e.Qty),
+                entries.Where(e => e.Status == HeatStatus.Rejected).Sum(e => e.Qty)));
         }
         return result;
     }

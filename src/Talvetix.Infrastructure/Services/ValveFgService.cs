@@ -4,7 +4,7 @@
  * number, saved one at a time, or generated in bulk. Every save is checked against the line's
  * order quantity, a unique serial and heat entries that are approved, belong to the same line and
  * have the right part role. Entries can be edited or deleted only while their status is still
- * Entered. The hydro test settings are read or saved as one record per line, and its instrument
+ * NotStarted. The hydro test settings are read or saved as one record per line, and its instrument
  * rows are replaced as a whole on each save.
  */
 using Talvetix.Application.Abstractions;
@@ -96,10 +96,10 @@ public class ValveFgService
     /// <summary>The approved heat numbers a given valve line's roles may use, per role — drives the dropdowns.</summary>
     public async Task<ValveFgOptions> OptionsAsync(int lineId, CancellationToken ct)
     {
-        // One query loads every approved heat of the line whose part has a non-zero role; Pick
+        // One query loads every approved heat of the line whose part has a role other than None; Pick
         // then splits it per role in memory.
         var entries = await _db.HeatEntries.AsNoTracking()
-            .Include(x => x.Part).Where(x => x.SalesOrderLineId == lineId && x.Status == HeatStatus.Completed && x.Part.FgRole != 0)
+            .Include(x => x.Part).Where(x => x.SalesOrderLineId == lineId && x.Status == HeatStatus.Completed && x.Part.FgRole != FgRole.None)
             .OrderBy(x => x.HeatNo).ToListAsync(ct);
 
         List<HeatOption> Pick(FgRole role) => entries.Where(e => e.Part.FgRole == role)
@@ -148,7 +148,7 @@ public class ValveFgService
         {
             entry = await _db.ValveFgEntries.FirstOrDefaultAsync(v => v.Id == id, ct)
                     ?? throw AppException.NotFound("Valve FG entry");
-            // Only entries still in the Entered state may change.
+            // Only entries still in the NotStarted state may change.
             if (entry.Status != HeatStatus.NotStarted)
                 throw AppException.Conflict("This valve is already offered for the hydro test. Cancel or correct the offer list to change it.");
             // On edit the entry's own old Qty is left out of the sum, so it can be resaved with
@@ -184,8 +184,8 @@ public class ValveFgService
         await _db.SaveChangesAsync(ct);
 
         // re-read with includes for the projection
-        var entryNew = await Query().FirstAsync(v => v.Id == entry.Id, ct);
-        return ToDto(entryNew, offerNo: null, offerId: null);
+        var saved = await Query().FirstAsync(v => v.Id == entry.Id, ct);
+        return ToDto(saved, offerNo: null, offerId: null);
     }
 
     /// <summary>Validate one heat reference — approved, for the right line, and the right role.</summary>
@@ -252,7 +252,7 @@ public class ValveFgService
     {
         var entry = await _db.ValveFgEntries.FirstOrDefaultAsync(v => v.Id == id, ct)
                     ?? throw AppException.NotFound("Valve FG entry");
-        // An entry counts as offered if its status has moved past Entered or any offer line points
+        // An entry counts as offered if its status has moved past NotStarted or any offer line points
         // to it, including lines on cancelled lists.
         var offered = entry.Status != HeatStatus.NotStarted
                       || await _db.OfferListLines.AnyAsync(l => l.ValveFgEntryId == id, ct);

@@ -248,10 +248,10 @@ public class DbSeeder
         // Returns the id of the first template whose title starts with the prefix, ignoring case,
         // or null when none does. RMO and hydro templates are searched together, in the order the
         // query returned them.
-        int? rid(string startsWith) => remarks.FirstOrDefault(r => r.Title.StartsWith(startsWith, StringComparison.OrdinalIgnoreCase))?.Id;
+        int? RemarkId(string startsWith) => remarks.FirstOrDefault(r => r.Title.StartsWith(startsWith, StringComparison.OrdinalIgnoreCase))?.Id;
 
-        var bodyBw = new Part { Code = "BODY-BW", Name = "Body - BW", ShortName = "Body-BW", RequiresMpi = true, RequiresRt = true, SortOrder = 10, Description = "Body before weld overlay", DefaultRemarkTemplateId = rid("BODY-CASTINGS-CARBON STEEL-6") };
-        var plugBw = new Part { Code = "PLUG-BW", Name = "Plug - BW", ShortName = "Plug-BW", RequiresMpi = true, SortOrder = 30, Description = "Plug before hard facing", DefaultRemarkTemplateId = rid("PLUG-CARBON STEEL-6") };
+        var bodyBw = new Part { Code = "BODY-BW", Name = "Body - BW", ShortName = "Body-BW", RequiresMpi = true, RequiresRt = true, SortOrder = 10, Description = "Body before weld overlay", DefaultRemarkTemplateId = RemarkId("BODY-CASTINGS-CARBON STEEL-6") };
+        var plugBw = new Part { Code = "PLUG-BW", Name = "Plug - BW", ShortName = "Plug-BW", RequiresMpi = true, SortOrder = 30, Description = "Plug before hard facing", DefaultRemarkTemplateId = RemarkId("PLUG-CARBON STEEL-6") };
         // These two parts are saved on their own first because BODY-AW and PLUG-AW need their
         // generated ids as PrerequisitePartId.
         _db.Parts.AddRange(bodyBw, plugBw);
@@ -259,17 +259,17 @@ public class DbSeeder
 
         var parts = new List<Part>
         {
-            new() { Code = "BODY-AW", Name = "Body - AW", ShortName = "Body-AW", PrerequisitePartId = bodyBw.Id, FgRole = FgRole.Body, RequiresMpi = true, SortOrder = 20, Description = "Body after weld overlay (heat & MPI taken from Body - BW)", DefaultRemarkTemplateId = rid("BODY - WELD OVERLAY") },
-            new() { Code = "PLUG-AW", Name = "Plug - AW", ShortName = "Plug-AW", PrerequisitePartId = plugBw.Id, FgRole = FgRole.Plug, RequiresMpi = true, SortOrder = 40, Description = "Plug after hard facing (heat & MPI taken from Plug - BW)", DefaultRemarkTemplateId = rid("PLUG - HARD FACING") },
-            new() { Code = "COVER", Name = "Cover", ShortName = "Cover", FgRole = FgRole.Cover, RequiresMpi = true, SortOrder = 50, DefaultRemarkTemplateId = rid("COVER-CASTINGS-CARBON STEEL-6") },
-            new() { Code = "STEM", Name = "Stem", ShortName = "Stem", FgRole = FgRole.Stem, RequiresMpi = true, SortOrder = 60, DefaultRemarkTemplateId = rid("STEM & EQ") },
-            new() { Code = "EQ-RING", Name = "EQ. Ring", ShortName = "EQ.Ring", RequiresMpi = true, SortOrder = 70, DefaultRemarkTemplateId = rid("STEM & EQ") },
-            new() { Code = "DIAPHRAGM", Name = "Diaphragm", ShortName = "Diaphragm", RequiresMpi = true, SortOrder = 80, DefaultRemarkTemplateId = rid("DIAPHRAGM") },
-            new() { Code = "STUD-NUT", Name = "Stud, Nut", ShortName = "Stud, Nut", RequiresMpi = false, SortOrder = 90, DefaultRemarkTemplateId = rid("STUD & NUT") },
+            new() { Code = "BODY-AW", Name = "Body - AW", ShortName = "Body-AW", PrerequisitePartId = bodyBw.Id, FgRole = FgRole.Body, RequiresMpi = true, SortOrder = 20, Description = "Body after weld overlay (heat & MPI taken from Body - BW)", DefaultRemarkTemplateId = RemarkId("BODY - WELD OVERLAY") },
+            new() { Code = "PLUG-AW", Name = "Plug - AW", ShortName = "Plug-AW", PrerequisitePartId = plugBw.Id, FgRole = FgRole.Plug, RequiresMpi = true, SortOrder = 40, Description = "Plug after hard facing (heat & MPI taken from Plug - BW)", DefaultRemarkTemplateId = RemarkId("PLUG - HARD FACING") },
+            new() { Code = "COVER", Name = "Cover", ShortName = "Cover", FgRole = FgRole.Cover, RequiresMpi = true, SortOrder = 50, DefaultRemarkTemplateId = RemarkId("COVER-CASTINGS-CARBON STEEL-6") },
+            new() { Code = "STEM", Name = "Stem", ShortName = "Stem", FgRole = FgRole.Stem, RequiresMpi = true, SortOrder = 60, DefaultRemarkTemplateId = RemarkId("STEM & EQ") },
+            new() { Code = "EQ-RING", Name = "EQ. Ring", ShortName = "EQ.Ring", RequiresMpi = true, SortOrder = 70, DefaultRemarkTemplateId = RemarkId("STEM & EQ") },
+            new() { Code = "DIAPHRAGM", Name = "Diaphragm", ShortName = "Diaphragm", RequiresMpi = true, SortOrder = 80, DefaultRemarkTemplateId = RemarkId("DIAPHRAGM") },
+            new() { Code = "STUD-NUT", Name = "Stud, Nut", ShortName = "Stud, Nut", RequiresMpi = false, SortOrder = 90, DefaultRemarkTemplateId = RemarkId("STUD & NUT") },
             new() { Code = "VALVE-FG", Name = "Valve FG", ShortName = "Valve FG", Category = PartCategory.ValveFg, RequiresMpi = false, SortOrder = 100,
                 Description = "Finished valve — offered for the hydro / pressure test" },
         };
-        // VALVE-FG is the only part here set to FinishedValve, so the component query below keeps
+        // VALVE-FG is the only part here in the ValveFg category, so the component query below keeps
         // it out of both BOMs.
         _db.Parts.AddRange(parts);
         await _db.SaveChangesAsync(ct);
@@ -419,7 +419,7 @@ public class DbSeeder
         var line20 = order.Lines[1];
 
         // Each offer carries a single heat entry, so its result is recorded against Lines[0]. This
-        // offer leaves UseSalesOrderLine false, and the second body offer sets it to true.
+        // offer leaves WithAnnexure false, and the second body offer sets it to true.
         var offerBody = await offers.CreateAsync(new CreateOfferRequest(OfferType.RawMaterial, line10.Id,
             partsByCode["BODY-BW"].Id, new DateOnly(2026, 7, 14), [bodyIds[0].EntryId],
             WithAnnexure: false, RemarkTemplateId: partsByCode["BODY-BW"].DefaultRemarkTemplateId, null,
