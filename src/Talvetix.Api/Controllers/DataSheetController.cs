@@ -40,7 +40,7 @@ public class DataSheetController : ControllerBase
     public Task<List<DataSheetUploadDto>> History(CancellationToken ct) => _sheets.HistoryAsync(ct);
 
     [HttpPost("preview")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     [RequestSizeLimit(MaxBytes)]
     public async Task<DataSheetPreview> Preview(IFormFile file, CancellationToken ct)
     {
@@ -50,7 +50,7 @@ public class DataSheetController : ControllerBase
     }
 
     [HttpPost("import")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     [RequestSizeLimit(MaxBytes)]
     public async Task<DataSheetImportResult> Import(IFormFile file, CancellationToken ct)
     {

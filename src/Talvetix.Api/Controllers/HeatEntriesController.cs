@@ -35,7 +35,7 @@ public class HeatEntriesController : ControllerBase
 
     /// <summary>Add a single heat row.</summary>
     [HttpPost]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public Task<SaveHeatEntryResult> Create(SaveHeatEntryRequest req, CancellationToken ct) => _heat.SaveAsync(null, req, ct);
 
     /// <summary>
@@ -43,11 +43,11 @@ public class HeatEntriesController : ControllerBase
     /// both return a SaveHeatEntryResult rather than the plain row.
     /// </summary>
     [HttpPut("{id:int}")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public Task<SaveHeatEntryResult> Update(int id, SaveHeatEntryRequest req, CancellationToken ct) => _heat.SaveAsync(id, req, ct);
 
     [HttpDelete("{id:int}")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public async Task<IActionResult> Delete(int id, CancellationToken ct)
     {
         await _heat.DeleteAsync(id, ct);
@@ -56,7 +56,7 @@ public class HeatEntriesController : ControllerBase
 
     /// <summary>Copy heat entries from another sales order; returns how many were copied.</summary>
     [HttpPost("copy-from-source")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public async Task<object> CopyFromSource(CopyFromSourceRequest req, CancellationToken ct)
     {
         // The count is wrapped in an anonymous object, so the response body is JSON such as

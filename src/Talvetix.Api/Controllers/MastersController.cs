@@ -48,15 +48,15 @@ public abstract class SimpleMasterController<T> : ControllerBase where T : Maste
     /// Create, the route value for Update.
     /// </summary>
     [HttpPost]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public Task<T> Create(T input, CancellationToken ct) => _service.SaveAsync(null, input, ct);
 
     [HttpPut("{id:int}")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public Task<T> Update(int id, T input, CancellationToken ct) => _service.SaveAsync(id, input, ct);
 
     [HttpDelete("{id:int}")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public async Task<IActionResult> Delete(int id, CancellationToken ct)
     {
         await _service.DeleteAsync(id, ct);
@@ -139,15 +139,15 @@ public class PartsController : ControllerBase
         => _parts.ListAsync(includeInactive, ct);
 
     [HttpPost]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public Task<PartDto> Create(SavePartRequest req, CancellationToken ct) => _parts.SaveAsync(null, req, ct);
 
     [HttpPut("{id:int}")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public Task<PartDto> Update(int id, SavePartRequest req, CancellationToken ct) => _parts.SaveAsync(id, req, ct);
 
     [HttpDelete("{id:int}")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public async Task<IActionResult> Delete(int id, CancellationToken ct)
     {
         await _parts.DeleteAsync(id, ct);
@@ -173,15 +173,15 @@ public class BomsController : ControllerBase
     public Task<BomDto> Get(int id, CancellationToken ct) => _boms.GetAsync(id, ct);
 
     [HttpPost]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public Task<BomDto> Create(SaveBomRequest req, CancellationToken ct) => _boms.SaveAsync(null, req, ct);
 
     [HttpPut("{id:int}")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public Task<BomDto> Update(int id, SaveBomRequest req, CancellationToken ct) => _boms.SaveAsync(id, req, ct);
 
     [HttpDelete("{id:int}")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public async Task<IActionResult> Delete(int id, CancellationToken ct)
     {
         await _boms.DeleteAsync(id, ct);

@@ -49,19 +49,19 @@ public class OffersController : ControllerBase
     public Task<List<PendingResultDto>> PendingResults(CancellationToken ct) => _offers.PendingResultsAsync(ct);
 
     [HttpPost]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public Task<OfferDto> Create(CreateOfferRequest req, CancellationToken ct) => _offers.CreateAsync(req, ct);
 
     [HttpPost("{id:int}/correct")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public Task<OfferDto> Correct(int id, CorrectOfferRequest req, CancellationToken ct) => _offers.CorrectAsync(id, req, ct);
 
     [HttpPost("{id:int}/cancel")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public Task<OfferDto> Cancel(int id, CancelOfferRequest req, CancellationToken ct) => _offers.CancelAsync(id, req, ct);
 
     [HttpPost("{id:int}/results")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public Task<OfferDto> Results(int id, RecordResultsRequest req, CancellationToken ct) => _offers.RecordResultsAsync(id, req, ct);
 
     /// <summary>

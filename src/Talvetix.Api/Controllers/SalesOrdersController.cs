@@ -41,11 +41,11 @@ public class SalesOrdersController : ControllerBase
     /// Creating and editing require CanEdit.
     /// </summary>
     [HttpPost]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public Task<SalesOrderDto> Create(SaveSalesOrderRequest req, CancellationToken ct) => _orders.SaveAsync(null, req, ct);
 
     [HttpPut("{id:int}")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public Task<SalesOrderDto> Update(int id, SaveSalesOrderRequest req, CancellationToken ct)
         => _orders.SaveAsync(id, req, ct);
 
@@ -53,7 +53,7 @@ public class SalesOrdersController : ControllerBase
     /// Deleting requires CanApprove rather than CanEdit.
     /// </summary>
     [HttpDelete("{id:int}")]
-    [Authorize(Policy = "CanApprove")]
+    [Authorize(Policy = Policies.CanApprove)]
     public async Task<IActionResult> Delete(int id, CancellationToken ct)
     {
         await _orders.DeleteAsync(id, ct);

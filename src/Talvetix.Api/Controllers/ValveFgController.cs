@@ -36,15 +36,15 @@ public class ValveFgController : ControllerBase
     /// Create and Update share SaveAsync, told apart by a null id versus the route id.
     /// </summary>
     [HttpPost]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public Task<ValveFgDto> Create(SaveValveFgRequest req, CancellationToken ct) => _fg.SaveAsync(null, req, ct);
 
     [HttpPut("{id:int}")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public Task<ValveFgDto> Update(int id, SaveValveFgRequest req, CancellationToken ct) => _fg.SaveAsync(id, req, ct);
 
     [HttpDelete("{id:int}")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public async Task<IActionResult> Delete(int id, CancellationToken ct)
     {
         await _fg.DeleteAsync(id, ct);
@@ -53,7 +53,7 @@ public class ValveFgController : ControllerBase
 
     /// <summary>"Auto Generate": create FG tags; returns how many were created.</summary>
     [HttpPost("generate")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public async Task<object> Generate(GenerateValveFgRequest req, CancellationToken ct)
     {
         // The count is returned as {"created": n} rather than the new tags themselves.
@@ -67,7 +67,7 @@ public class ValveFgController : ControllerBase
 
     /// <summary>Save the hydro-test spec of a line.</summary>
     [HttpPut("hydro-test/{lineId:int}")]
-    [Authorize(Policy = "CanEdit")]
+    [Authorize(Policy = Policies.CanEdit)]
     public Task<HydroTestSpecDto> SaveHydro(int lineId, HydroTestSpecDto dto, CancellationToken ct)
         => _fg.SaveHydroAsync(lineId, dto, ct);
 }
